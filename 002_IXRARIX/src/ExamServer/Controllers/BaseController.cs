@@ -93,7 +93,7 @@ namespace IXRARIX.ExamServer.Controllers
         /// 获取每次的鉴权信息
         /// </summary>
         /// <returns></returns>
-        public (string ID, string Name, string Picture, string School, string Scope
+        public (string id, string Name, string Picture, string School, string scope
             , string TimeZone, List<string> Roles, ValueTuple<string> AuthInfo) GetAuthTokenInfo(string? key=null)
         {
             object? _PowerKey=null;

@@ -1,6 +1,4 @@
-using IXRARIX.ExamLibrary.Extensions;
 using IXRARIX.ExamLibrary.Models;
-using IXRARIX.ExamLibrary.Services;
 using IXRARIX.ExamServer.DI;
 using IXRARIX.ExamServer.DI.SignalRHost;
 using IXRARIX.ExamServer.Models;

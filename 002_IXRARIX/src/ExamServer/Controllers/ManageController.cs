@@ -5,7 +5,6 @@ using IXRARIX.ExamLibrary.Models;
 using IXRARIX.ExamServer.DI;
 using IXRARIX.ExamServer.DI.SignalRHost;
 using IXRARIX.ExamServer.Filters;
-using IXRARIX.ExamServer.Middleware;
 using IXRARIX.ExamServer.Models;
 using LiteDB;
 using Microsoft.AspNetCore.Mvc;
@@ -14,7 +13,6 @@ using Microsoft.Extensions.Caching.Memory;
 using SkiaSharp;
 using SkiaSharp.QrCode;
 using IXRARIX.ExamServer.Helpers;
-using IXRARIX.ExamServer.Helpers.SignalR;
 using IXRARIX.ExamServer.Services;
 using Constant = IXRARIX.ExamServer.Helper.Constant;
 
@@ -2243,7 +2241,7 @@ public class ManageController : BaseController
                     // The id is the SHA-1 of the evaluation id plus the sorted class ids joined
                     // with no separator. Example: classes "b" and "a" give "<evalId>_ab". The same
                     // class set therefore always overwrites the same setting.
-                    setting.id = $"{evaluationClient.id}_{string.Join("", ids)}".GetSHA1();
+                    setting.id = ShaHashHelper.GetSHA1($"{evaluationClient.id}_{string.Join("", ids)}");
                     setting.createTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                     _liteDBFactory.GetLiteDatabase("Master").GetCollection<EvaluationRoundSetting>()
                         .Upsert(setting);

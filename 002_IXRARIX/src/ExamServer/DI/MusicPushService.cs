@@ -310,7 +310,7 @@ public class MusicPushService : BackgroundService
                 }
                 httpClient.DefaultRequestHeaders.Add("X-Auth-AuthToken", _connectionService.loginToken);
 
-                var response = await httpClient.PostAsJsonAsync(pushUrl, new bq<MusicAiRecord>(data), cancellationToken);
+                var response = await httpClient.PostAsJsonAsync(pushUrl, new ResResult<MusicAiRecord>(data), cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
                     var responseContent = await response.Content.ReadAsStringAsync();

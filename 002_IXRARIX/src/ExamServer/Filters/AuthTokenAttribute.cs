@@ -10,9 +10,9 @@ namespace IXRARIX.ExamServer.Filters
         /// <summary>
         /// With no arguments, Roles is an empty array rather than null.
         /// </summary>
-        public AuthTokenAttribute(params string[] roles)
+        public AuthTokenAttribute(params string[] scopes)
         {
-            Roles = roles;
+            Roles = scopes;
         }
     }
 }

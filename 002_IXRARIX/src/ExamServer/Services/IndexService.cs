@@ -230,7 +230,7 @@ public static class IndexService
     /// mapping when needed, rezips the folder and saves the NIC choice; each step reports its own
     /// code.
     /// </summary>
-    public static async Task<(int code,int code_cer,int code_hosts, int code_zip, string msg,string hosts_msg, string cer_msg,(string zip_msg,Network primaryNetwork))> ModifyHosts(string ip, IMemoryCache _memoryCache, LiteDBFactory _liteDBFactory, CenterServiceConnectionService connectionService, ExamSchool school)
+    public static async Task<(int code,int code_cer,int code_hosts, int code_zip, string msg,string hosts_msg, string cer_msg,string zip_msg,Network primaryNetwork)> ModifyHosts(string ip, IMemoryCache _memoryCache, LiteDBFactory _liteDBFactory, CenterServiceConnectionService connectionService, ExamSchool school)
     {
         Network primaryNetwork = null;
 
@@ -538,10 +538,10 @@ public static class IndexService
         {
             code = 500;
             Console.WriteLine("ip bind error。" + ex.Message + "," + ex.StackTrace);
-            return (500, code_cer, code_hosts, code_zip, "域名IP绑定错误，" + ex.Message + "，" + ex.StackTrace,hosts_msg, cer_msg, (zip_msg, primaryNetwork));
+            return (500, code_cer, code_hosts, code_zip, "域名IP绑定错误，" + ex.Message + "，" + ex.StackTrace,hosts_msg, cer_msg, zip_msg, primaryNetwork);
         }
 
-        return (code, code_cer, code_hosts, code_zip, sb.ToString(), hosts_msg, cer_msg, (zip_msg, primaryNetwork));
+        return (code, code_cer, code_hosts, code_zip, sb.ToString(), hosts_msg, cer_msg, zip_msg, primaryNetwork);
     }
     
     

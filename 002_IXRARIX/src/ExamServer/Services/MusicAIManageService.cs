@@ -3,7 +3,6 @@ using IXRARIX.ExamServer.Helpers;
 using IXRARIX.ExamServer.Helper;
 using Microsoft.AspNetCore.Mvc;
 using IXRARIX.ExamServer.Models;
-using IXRARIX.ExamServer.ViewModels;
 using Aliyun.OSS;
 using YamlDotNet.Core;
 using System.Text.Json.Nodes;
@@ -97,7 +96,7 @@ namespace IXRARIX.ExamServer.Services
         /// <param name="cachesLocal">本地缓存数据</param>
         /// <param name="cachesCloud">云端缓存数据</param>
         /// <returns>返回本地独有、云端独有和公共缓存的数据</returns>
-        public static (List<MusicAICache> LocalOnly, List<MusicAICache> CloudOnly, List<MusicAICache> Common) CompareLocalCloud(
+        public static (List<MusicAICache> cachedInvalid, List<MusicAICache> cachedAdded, List<MusicAICache> cloudToKeep) CompareLocalCloud(
             List<MusicAICache> cachesLocal,
             List<MusicAICache> cachesCloud,
             string cachePath)

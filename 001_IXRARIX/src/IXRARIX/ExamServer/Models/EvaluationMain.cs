@@ -375,9 +375,9 @@ namespace IXRARIX.ExamServer.Models
         public string type { get; set; }
 
         /// <summary>
-        /// Holds EvaluationPaper, a different type from the CommonPaper used by SubjectExam.
+        /// Holds ExtendActivityPaper (paperId, paperName and its blobs), a CommonPaper with file list.
         /// </summary>
-        public List<EvaluationPaper> papers { get; set; } = new List<EvaluationPaper>();
+        public List<ExtendActivityPaper> papers { get; set; } = new List<ExtendActivityPaper>();
 
         public List<EvaluationGroupListDto> classes { get; set; } = new List<EvaluationGroupListDto>();
         public int disorder { get; set; }

@@ -1,6 +1,4 @@
-using IXRARIX.ExamLibrary.Extensions;
 using IXRARIX.ExamLibrary.Models;
-using IXRARIX.ExamLibrary.Services;
 using IXRARIX.ExamServer.Helper;
 using IXRARIX.ExamServer.Models;
 using Microsoft.AspNetCore.SignalR;

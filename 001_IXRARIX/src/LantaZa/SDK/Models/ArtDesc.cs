@@ -1,0 +1,9 @@
+namespace LantaZa.SDK.Models
+{
+    /// <summary>
+    /// Description entry of an art dimension; no member is read here.
+    /// </summary>
+    public class ArtDesc
+    {
+    }
+}
