@@ -167,8 +167,8 @@ public static class IndexService
             };
         }
 
-        // The config is rewritten on every call, so workspaceFree is refreshed each time; the
-        // ExamServer folder must already exist.
+        // The config is rewritten on every call, so workspaceFree is refreshed each time.
+        Directory.CreateDirectory(Path.GetDirectoryName(configPath));
         await File.WriteAllTextAsync(configPath, config.ToJsonString());
 
         return workspacePath;
