@@ -55,7 +55,7 @@ public class SignalRCloudClientHub : BackgroundService
         reconnectPolicy.MaxRetryCount = int.MaxValue;
 
         var hubConnection = new HubConnectionBuilder()
-            .WithUrl($"https://notify.example/signalr/remote/notify?grant_type={Constant._Message_grant_type_ixrarix_qrcode_login}" +
+            .WithUrl($"{NotifyUrl}/signalr/remote/notify?grant_type={Constant._Message_grant_type_ixrarix_qrcode_login}" +
                 $"&deviceid={deviceId}&dingding=123")
             .WithAutomaticReconnect(reconnectPolicy)
             .ConfigureLogging(logging =>
@@ -84,9 +84,9 @@ public class SignalRCloudClientHub : BackgroundService
                     if (content != null)
                     {
                         var randomcode = $"{content["randomcode"]}";
-                        // The random code maps to a local client connection stored under "device:"
-                        // + code; when the entry is missing or expired, connectionId becomes null
-                        // and the message is still sent with it.
+                        // The random code maps to the client id the exam hub stored under "device:"
+                        // + code when that client connected; for a code no client connected with,
+                        // connectionId becomes null and the message is still sent with it.
                         connectionId = (_memoryCache.Get<string>("device:" + randomcode))!;//通过随机码拿到连接ID
                     }
                     await _signalRExamServerHub.SendMessage(_memoryCache, _logger, connectionId, Constant._Message_grant_type_ixrarix_qrcode_login, new MessageContent
