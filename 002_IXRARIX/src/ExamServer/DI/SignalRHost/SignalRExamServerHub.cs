@@ -72,6 +72,7 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
                     {
                         _memoryCache.Set($"{Constant._KeySignalRExamClientClients}:{clientid}", client);
                         _memoryCache.Set(Constant._KeySignalRExamClientConnects + ":" + connid, client);
+                        _memoryCache.Set("device:" + clientid, client.clientid);//随机码对应的客户端ID，云端扫码登录消息据此转发
                         await SendConnection(connid, new ConnectionMessageBody()
                         {
                             connid = connid,
