@@ -7,7 +7,7 @@ namespace IXRARIX.ExamServer.DI
     /// </summary>
     public class CenterServiceConnectionService
     {
-        /// <summary> 教师链接的SignalRID </summary>
+        /// <summary> 教师链接的SignalR clientid：通知hub在exam_notify连接时加入，断开时移除 </summary>
         public HashSet<string> teacherClients { get; set; } = new();
 
         /// <summary> 学生链接的SignalRID </summary>

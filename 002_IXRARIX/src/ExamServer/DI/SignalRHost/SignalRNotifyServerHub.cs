@@ -15,11 +15,13 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
     {
         private readonly ILogger<SignalRNotifyServerHub> _logger;
         private readonly IMemoryCache _memoryCache;
+        private readonly CenterServiceConnectionService _connectionService;
 
-        public SignalRNotifyServerHub(ILogger<SignalRNotifyServerHub> logger, IMemoryCache memoryCache)
+        public SignalRNotifyServerHub(ILogger<SignalRNotifyServerHub> logger, IMemoryCache memoryCache, CenterServiceConnectionService connectionService)
         {
             _logger = logger;
             _memoryCache = memoryCache;
+            _connectionService = connectionService;
         }
 
         public void ReceiveMessage(string clientId, string grant_type, string contentmsg)
@@ -57,6 +59,7 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
                     {
                         _memoryCache.Set($"{Constant._KeySignalRNotifyClientClients}:{clientid}", client);
                         _memoryCache.Set(Constant._KeySignalRNotifyClientConnects + ":" + connid, client);
+                        _connectionService.teacherClients.Add(client.clientid);//推送结果通知的教师
                         await SendConnection(connid,
                             new ConnectionMessageBody()
                             {
@@ -94,6 +97,7 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             {
                 _memoryCache.Remove(Constant._KeySignalRNotifyClientConnects + ":" + connId);
                 _memoryCache.Remove(Constant._KeySignalRNotifyClientClients + ":" + c.clientid);
+                _connectionService.teacherClients.Remove(c.clientid);
                 await Groups.RemoveFromGroupAsync(connId, c.grant_type);
             }
         }
