@@ -918,7 +918,7 @@ public class ManageController : BaseController
                         if (groupResponse.IsSuccessStatusCode)
                         {
                             var responseData = await groupResponse.Content.ReadAsStringAsync();
-                            var dataPath = Path.Combine(path_data, "grouplist.json");
+                            var dataPath = Path.Combine(path_data, "groupList.json");
                             await System.IO.File.WriteAllTextAsync(dataPath, responseData);
 
                             successMsgs.Add("评测名单grouplist.json文件下载成功！");

@@ -62,6 +62,14 @@ public static class ZipHelper
 
         try
         {
+            using (FileStream fsOut = File.Create(zipFilePath))
+            using (ZipOutputStream zipStream = new ZipOutputStream(fsOut))
+            {
+                // A password without AESKeySize protects the entries with ZipCrypto, which
+                // ExtractPasswordProtectedZip reads.
+                zipStream.Password = password;
+                CompressFolder(sourceDirectory, zipStream, "");
+            }
             return (true, "ZIP 文件已成功创建");
         }
         catch (Exception ex)

@@ -487,7 +487,7 @@ namespace IXRARIX.ExamServer.Services
                                         Match match = Regex.Match(paperFile.path, pattern);
                                         if (match.Success)
                                         {
-                                            string result = match.Groups[1].Value.Replace("/", "\\");
+                                            string result = match.Groups[1].Value.Replace('/', Path.DirectorySeparatorChar);
                                             var extension=Path.GetExtension(result);
                                             //Evaluation线上存在.WMV扩展名大小写，本地生成又会自动区分大写和小写，可能会文件重名覆盖，前端将大写的文件改为_1
                                             if (extension.Equals(extension.ToUpper()))
