@@ -49,7 +49,7 @@ namespace CloudStandIn
         public async Task RecordAsync(HttpRequest request)
         {
             string path = request.Path.Value ?? "/";
-            if (path == "/" || Unrecorded.Any(path.StartsWith))
+            if (path == "/" || (Unrecorded.Any(path.StartsWith) && path != "/blob/sas-read"))
             {
                 return;
             }
