@@ -216,8 +216,8 @@ namespace IXRARIX.ExamASR.Controllers
                     byte[] fileBytes = new byte[stream.Length];
                     await stream.ReadAsync(fileBytes, 0, fileBytes.Length);
 
-                    // 保存到临时文件
-                    string tempPath = Path.GetTempFileName();
+                    // 保存到临时文件（保留上传文件的扩展名，NAudio 按扩展名选择读取方式）
+                    string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName));
                     await System.IO.File.WriteAllBytesAsync(tempPath, fileBytes);
 
                     try
