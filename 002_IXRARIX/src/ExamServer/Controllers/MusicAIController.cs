@@ -30,7 +30,7 @@ namespace IXRARIX.ExamServer.Controllers
         /// <summary>
         /// 音乐API基础URL
         /// </summary>
-        private const string MusicApiBaseUrl = "https://musicapi.winteach.cn/api/v1";
+        private string MusicApiBaseUrl => _connectionService.musicUrl;
 
         /// <summary>
         /// AES加密密钥

@@ -428,7 +428,7 @@ public class MusicPushService : BackgroundService
                                     // A fresh client from the factory is configured per call, so
                                     // setting BaseAddress and Timeout here does not clash with
                                     // earlier requests.
-                                    httpClient.BaseAddress = new Uri("https://musicai.example/api/v1/");
+                                    httpClient.BaseAddress = new Uri(_connectionService.musicUrl.TrimEnd('/') + "/");
                                     // 根据是否为首次推送调整超时时间：首次推送给足够时间[OSS->MusicAIService音乐分析->反馈到云端MusicAIService数据库->拉取到本地Master数据库->同步到中心服务器数据库]，重试时使用60秒
                                     int timeoutSeconds = (data.pushedCount == 0) ? 120 : 60;
                                     // HttpClient.Timeout applies to the whole request, so a first

@@ -67,7 +67,7 @@ namespace IXRARIX.ExamServer.Helper
         /// Credentials for the music-scoring service.
         /// </summary>
         public static readonly string _MusicAIServerAppId = "YOUR_MUSIC_AI_APP_ID";
-        public static readonly string _MusicAIServerAESKey = "YOUR_AES_KEY_HERE";
+        public static readonly string _MusicAIServerAESKey = "YOUR_AES_KEY_16B";
         public static readonly string _MusicAIServerAESIv = "YOUR_AES_IV_HERE";
     }
 }
