@@ -24,6 +24,7 @@ namespace CloudStandIn
             });
             app.MapGet("/", () => "cloud stand-in");
             app.MapCenter(data);
+            app.MapMusic(data);
             app.Run();
         }
     }
