@@ -25,6 +25,7 @@ namespace CloudStandIn
             app.MapGet("/", () => "cloud stand-in");
             app.MapCenter(data);
             app.MapNotify();
+            app.MapMusic(data);
             app.Run();
         }
     }
