@@ -179,9 +179,12 @@ namespace ExamServer.Tests
         [Fact]
         public async Task DownloadMusicCache_DownloadsTheMissingSongsIntoTheWorkspace()
         {
+            await using var device = await SignalRProbe.ConnectAsync(_fx.Server.BaseUrl, "/signalr/exam", "download_music", "dev-1");
             var download = await CheckAndDownloadAsync("E-download", "S2");
 
             Assert.Equal((2, 0), ((int)download["downloadCount"], (int)download["downloadErrorCount"]));
+            Assert.True(await Poll.UntilAsync(() => device.Messages.Any(m => (int)m["finish"] == 1)), "no progress reached the device");
+            Assert.Equal(2, device.Messages.Count(m => $"{m["content"]}".EndsWith("文件下载成功。")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(_fx.CloudData, "music", "files", "g2-b.wav")), File.ReadAllBytes(Path.Combine(CacheDir, "g2-b.wav")));
             using var db = _fx.OpenDb();
             Assert.Equal(new[] { 2, 2 }, db.GetCollection<MusicAICache>().Find(c => c.evaluationId == "E-download").Select(c => c.status));
