@@ -4,7 +4,7 @@ namespace CloudStandIn
 {
     /// <summary>
     /// The center server: system info, device registration, the evaluations of {data}/evaluations/,
-    /// read grants and files of {data}/blob/, and the notify server's device-init.
+    /// read grants and files of {data}/blob/, the uploads of answers, and the notify server's device-init.
     /// </summary>
     public static class Center
     {
@@ -45,6 +45,10 @@ namespace CloudStandIn
             });
 
             app.MapPost("/evaluation-sync/change-device-status", () => new JsonObject { ["code"] = 200 });
+
+            // Uploads of subject and activity answers: the recorder has written each one under received/.
+            app.MapPost("/common/exam/upsert-new-record", () => new JsonObject { ["code"] = 200 });
+            app.MapPost("/student/submit-activity-result", () => new JsonObject { ["code"] = 200 });
         }
     }
 }
