@@ -60,16 +60,18 @@ namespace ExamServer.Tests.Harness
             }
 
             Server = new TestProcess(ServerProject, "ExamServer", ContentRoot, Path.Combine(Dir, "server.log"),
-                new Dictionary<string, string> { ["XDG_DATA_HOME"] = Path.Combine(Dir, "home") });
+                new Dictionary<string, string> { ["XDG_DATA_HOME"] = Path.Combine(Dir, "home") }, 0);
             await Server.WaitReadyAsync("/controller/framework/check", TimeSpan.FromSeconds(90));
             Http = new HttpClient { BaseAddress = new Uri(Server.BaseUrl), Timeout = TimeSpan.FromSeconds(100) };
         }
 
+        /// <summary>Starts the stand-in, or restarts it on the port it had, which the server's settings name.</summary>
         public void StartCloud()
         {
+            int port = Cloud?.Port ?? 0;
             Cloud?.Dispose();
             Cloud = new TestProcess(Path.Combine("stubs", "CloudStandIn"), "CloudStandIn", CloudData, Path.Combine(Dir, "cloud.log"),
-                new Dictionary<string, string>(), $"--DataPath={CloudData}");
+                new Dictionary<string, string>(), port, $"--DataPath={CloudData}");
         }
 
         public LiteDatabase OpenDb() => new LiteDatabase($"Filename={DbPath};Connection=shared");

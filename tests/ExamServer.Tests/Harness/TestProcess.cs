@@ -6,16 +6,16 @@ using System.Reflection;
 namespace ExamServer.Tests.Harness
 {
     /// <summary>
-    /// A program of this repository started with dotnet on a free loopback port, its output kept
-    /// in a log file; killed on dispose.
+    /// A program of this repository started with dotnet on the given loopback port, or a free one
+    /// for 0, its output kept in a log file; killed by Stop or on dispose.
     /// </summary>
     public sealed class TestProcess : IDisposable
     {
         private readonly Process _process;
 
-        public TestProcess(string projectDir, string assembly, string workingDir, string logFile, IDictionary<string, string> env, params string[] args)
+        public TestProcess(string projectDir, string assembly, string workingDir, string logFile, IDictionary<string, string> env, int port, params string[] args)
         {
-            Port = FreePort();
+            Port = port > 0 ? port : FreePort();
             BaseUrl = $"http://127.0.0.1:{Port}";
             string configuration = typeof(TestProcess).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? "Debug";
             string dll = Path.Combine(Repo.Root, projectDir, "bin", configuration, "net10.0", assembly + ".dll");
@@ -65,13 +65,18 @@ namespace ExamServer.Tests.Harness
             throw new InvalidOperationException($"{BaseUrl}{path} did not answer");
         }
 
-        public void Dispose()
+        public void Stop()
         {
             if (!_process.HasExited)
             {
                 _process.Kill(true);
                 _process.WaitForExit(10000);
             }
+        }
+
+        public void Dispose()
+        {
+            Stop();
             _process.Dispose();
         }
 
