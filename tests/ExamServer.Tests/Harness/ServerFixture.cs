@@ -74,7 +74,8 @@ namespace ExamServer.Tests.Harness
                 new Dictionary<string, string>(), port, $"--DataPath={CloudData}");
         }
 
-        public LiteDatabase OpenDb() => new LiteDatabase($"Filename={DbPath};Connection=shared");
+        /// <summary>The server's LiteDB file, with a mapper of its own: the global one is not safe for fixtures starting side by side.</summary>
+        public LiteDatabase OpenDb() => new LiteDatabase($"Filename={DbPath};Connection=shared", new BsonMapper());
 
         public string ServerLog => File.ReadAllText(Path.Combine(Dir, "server.log"));
 
