@@ -123,6 +123,11 @@ namespace ExamServer.Tests
             Assert.Equal(_token, $"{activity["token"]}");
             Assert.Equal("like", $"{JsonNode.Parse($"{activity["body"]}")["papers"][0]["items"][0]["answer"][0]}");
             Assert.All(_fx.Received(UploadRoute), r => Assert.Equal(_token, $"{r["token"]}"));
+            using (var db = _fx.OpenDb())
+            {
+                var pushed = db.GetCollection<EvaluationStudentResult>().Find(x => x.evaluationId == EvaluationId && x.pushed == 2);
+                Assert.Equal("stu-1", pushed.Single().studentId);
+            }
             Assert.Equal(0, await UnpushCount());
         }
 

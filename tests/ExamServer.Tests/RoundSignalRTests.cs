@@ -1,0 +1,72 @@
+using System.Text.Json.Nodes;
+using ExamServer.Tests.Harness;
+using Xunit;
+using static ExamServer.Tests.PackageFixture;
+
+namespace ExamServer.Tests
+{
+    /// <summary>
+    /// The progress messages of download-package and open-evaluation on /signalr/exam (J29), and
+    /// the push services' notices to teachers on /signalr/notify (J30).
+    /// </summary>
+    [Collection("rounds")]
+    public class RoundSignalRTests
+    {
+        private readonly RoundFixture _fx;
+
+        public RoundSignalRTests(RoundFixture fx) => _fx = fx;
+
+        private Task<SignalRProbe> Connect(string hub, string grantType, string clientId) =>
+            SignalRProbe.ConnectAsync(_fx.Server.BaseUrl, hub, grantType, clientId);
+
+        [Fact]
+        public async Task DownloadPackage_SendsItsProgressToTheDevice()
+        {
+            await using var device = await Connect("/signalr/exam", "download_file", "device-j29");
+
+            await _fx.PostAsync("/manage/download-package", new { evaluationId = EvaluationId, shortCode = ShortCode, deviceId = "device-j29" });
+
+            Assert.True(await Poll.UntilAsync(() => device.Messages.Any(m => $"{m["content"]}" == "评测数据压缩包创建成功！"), 15));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, device.Messages.Select(m => (int)m["step"]).Distinct().Order());
+            Assert.All(device.Messages, m => Assert.Equal(("device-j29", "download_file"), ($"{m["clientid"]}", $"{m["grant_type"]}")));
+        }
+
+        [Fact]
+        public async Task OpenEvaluation_SendsTheCheckToTheDevice()
+        {
+            await _fx.DownloadAsync();
+            await using var device = await Connect("/signalr/exam", "check_file", "device-j29-open");
+
+            await _fx.PostAsync("/manage/open-evaluation", new { evaluationId = EvaluationId, openCode = OpenCode, shortCode = ShortCode, deviceId = "device-j29-open" });
+
+            Assert.True(await Poll.UntilAsync(() => device.Messages.Count > 1, 15));
+            Assert.Equal("开始检查评测信息文件..", $"{device.Messages.First()["content"]}");
+            Assert.All(device.Messages.Skip(1), m => Assert.Equal(0, (int)m["step"]));
+            Assert.All(device.Messages, m => Assert.Equal(("device-j29-open", "check_file"), ($"{m["clientid"]}", $"{m["grant_type"]}")));
+        }
+
+        [Fact]
+        public async Task ThePushServices_NotifyAConnectedTeacher_AndNotOneWhoLeft()
+        {
+            await _fx.SetRoundAsync("class-1");
+            _fx.Answer("stu-1", 1, survey: true);
+            var left = await Connect("/signalr/notify", "exam_notify", "teacher-left");
+            await left.StopAsync();
+            await using var teacher = await Connect("/signalr/notify", "exam_notify", "teacher-1");
+
+            await _fx.PostAsync("/manage/manual-push", new { evaluationId = EvaluationId, openCode = OpenCode });
+
+            Assert.True(await Poll.UntilAsync(() => teacher.Messages.Count == 2, 20), "no notices");
+            var notices = teacher.Messages.Select(m => JsonNode.Parse($"{m["content"]}")).ToList();
+            Assert.Equal(new[] { "Music", "问卷活动" }, notices.Select(n => $"{n["subjectName"]}").Order());
+            Assert.All(notices, n => Assert.Equal(("stu-1", 1, EvaluationId), ($"{n["studentId"]}", (int)n["pushed"], $"{n["evaluationId"]}")));
+            Assert.All(teacher.Messages, m => Assert.Equal(("teacher-1", "exam_notify"), ($"{m["clientid"]}", $"{m["grant_type"]}")));
+
+            // Every notice is logged, also one to a client that is not connected; none names the teacher who left.
+            string log = Path.Combine(_fx.ContentRoot, "Logs", "DataLogs", EvaluationId + ".log");
+            Assert.True(await Poll.UntilAsync(() => File.Exists(log) && File.ReadAllText(log).Split("\"clientid\":\"teacher-1\"").Length > 2, 10));
+            Assert.DoesNotContain("\"clientid\":\"teacher-left\"", File.ReadAllText(log));
+            await left.DisposeAsync();
+        }
+    }
+}
