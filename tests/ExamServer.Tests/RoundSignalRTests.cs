@@ -46,6 +46,23 @@ namespace ExamServer.Tests
         }
 
         [Fact]
+        public async Task ADeviceThatDisconnected_IsForgotten()
+        {
+            var left = await Connect("/signalr/exam", "download_file", "device-left");
+            await left.StopAsync();
+
+            await _fx.PostAsync("/manage/download-package", new { evaluationId = EvaluationId, shortCode = ShortCode, deviceId = "device-left" });
+
+            // A send to a client the hub still listed would be logged as sent (code 200).
+            string log = Path.Combine(_fx.ContentRoot, "Logs", "DataLogs", EvaluationId + ".log");
+            Func<string[]> sends = () => File.Exists(log) ? File.ReadAllLines(log).Where(l => l.Contains("\"clientid\":\"device-left\"")).ToArray() : Array.Empty<string>();
+            Assert.True(await Poll.UntilAsync(() => sends().Length > 0, 10), "nothing logged for the device");
+            Assert.All(sends(), l => Assert.Contains("\"code\":400", l));
+            Assert.Empty(left.Messages);
+            await left.DisposeAsync();
+        }
+
+        [Fact]
         public async Task ThePushServices_NotifyAConnectedTeacher_AndNotOneWhoLeft()
         {
             await _fx.SetRoundAsync("class-1");

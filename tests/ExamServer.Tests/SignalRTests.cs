@@ -89,21 +89,5 @@ namespace ExamServer.Tests
             Assert.True(await Poll.UntilAsync(() => !other.Messages.IsEmpty, 15));
             Assert.Equal("R-other", $"{JsonNode.Parse($"{other.Messages.Single()["content"]}")["randomcode"]}");
         }
-
-        [Fact]
-        public async Task ExamHub_ForgetsAClientThatDisconnected()
-        {
-            var left = await Connect("/signalr/exam", "ixrarix_qrcode_login", "R-left");
-            await left.StopAsync();
-            await using var other = await Connect("/signalr/exam", "ixrarix_qrcode_login", "R-stays");
-
-            await ScanAsync("R-left");
-            await ScanAsync("R-stays");
-
-            Assert.True(await Poll.UntilAsync(() => !other.Messages.IsEmpty, 15));
-            Assert.Empty(left.Messages);
-            Assert.Equal("R-stays", $"{JsonNode.Parse($"{other.Messages.Single()["content"]}")["randomcode"]}");
-            await left.DisposeAsync();
-        }
     }
 }
