@@ -44,7 +44,8 @@ namespace ExamServer.Tests.Harness
             StartCloud();
             await Cloud.WaitReadyAsync("/", TimeSpan.FromSeconds(60));
 
-            CopyFolder(Path.Combine(Repo.Root, ServerProject, "wwwroot"), Path.Combine(ContentRoot, "wwwroot"), "index.html");
+            foreach (var shipped in new[] { "index.html", "schools.json" })
+                CopyFolder(Path.Combine(Repo.Root, ServerProject, "wwwroot"), Path.Combine(ContentRoot, "wwwroot"), shipped);
             CopyFolder(Path.Combine(Repo.Root, ServerProject, "Configs"), Path.Combine(ContentRoot, "Configs"), "*");
             string settings = File.ReadAllText(Path.Combine(Repo.Root, ServerProject, "appsettings.json"));
             File.WriteAllText(Path.Combine(ContentRoot, "appsettings.json"), settings.Replace("http://127.0.0.1:5100", Cloud.BaseUrl));
