@@ -174,6 +174,7 @@ namespace ExamServer.Tests
             var sent = _fx.Received("api/v1/musicLocalCache/thirdLocalCacheConfig").Select(r => AESHelper.Decrypt($"{r["body"]}")).ToList();
             Assert.Contains("{\"localCacheIp\":\"https://exam.evlaria.local:5000\"}", sent);
             Assert.Contains("{\"download\":\"1\"}", sent);
+            Assert.True(File.Exists(Path.Combine(_fx.Workspace, "download", "music", "cache.json")));
         }
 
         [Fact]
@@ -191,7 +192,7 @@ namespace ExamServer.Tests
         }
 
         [Fact]
-        public async Task PauseMusicCache_StopsADownload()
+        public async Task PauseMusicCache_StopsADownload_AndTheNextRunFetchesTheRest()
         {
             string pauser = ServerFixture.Token(id: "pauser");
             await CheckEvaluationAsync("E-pause", "S4");
@@ -202,7 +203,15 @@ namespace ExamServer.Tests
             Assert.True(await Poll.UntilAsync(() => Pause(pauser) == HttpStatusCode.OK, 10), "no download to pause");
             var result = await download;
             Assert.InRange((int)result["downloadCount"] + (int)result["downloadErrorCount"], 0, 5);
-            Assert.True(Directory.GetFiles(CacheDir, "g4-*").Length < 6);
+            int written = Directory.GetFiles(CacheDir, "g4-*").Length;
+            Assert.True(written < 6);
+
+            check = await _fx.PostAsync("/music-ai-manage/check-music-ai", new { evaluationId = "E-pause", shortCode = "S4" });
+            Assert.Equal(6 - written, (int)check["cachedAdded"]);
+            var again = await _fx.PostAsync("/music-ai-manage/download-music-cache",
+                new { evaluationId = "E-pause", shortCode = "S4", tokenAdded = $"{check["tokenAdded"]}", deviceId = "dev-1" }, pauser);
+            Assert.Equal((6 - written, 0), ((int)again["downloadCount"], (int)again["downloadErrorCount"]));
+            Assert.Equal(6, Directory.GetFiles(CacheDir, "g4-*").Length);
         }
 
         // ---- the rules they rest on ----

@@ -18,8 +18,8 @@ using Microsoft.Extensions.Caching.Memory;
 namespace IXRARIX.ExamServer.Services;
 
 /// <summary>
-/// Handles the music downloads for one user. The shared token source means a single pause stops
-/// every run that later starts on this instance.
+/// Handles the music downloads for one user. A pause stops the run in progress; a run that starts
+/// after it gets a fresh token source.
 /// </summary>
 public class MusicAIDownloadManager
 {
@@ -51,7 +51,7 @@ public class MusicAIDownloadManager
     /// </summary>
     public async Task<(int downloadCount, int downloadErrorCount)> StartDownloadAsync(List<MusicAICache> tasks, string savePath, string deviceId, EvaluationClient evaluationClient)
     {
-
+        if (_cts.IsCancellationRequested) _cts = new CancellationTokenSource();
         int downloadCount = 0;
         int downloadErrorCount = 0;
         var parallelOptions = new ParallelOptions
@@ -262,8 +262,6 @@ public class MusicAIDownloadManager
 
     public void PauseDownload()
     {
-        // The token source is never replaced after this, so later calls to StartDownloadAsync on
-        // this instance are cancelled as well.
         _cts.Cancel();
     }
 }

@@ -199,10 +199,7 @@ namespace IXRARIX.ExamServer.Services
                         {
                             Directory.CreateDirectory(filePath);
                         }
-                        // The path is joined with a backslash rather than Path.Combine, so the
-                        // file name is only formed correctly where the backslash is the path
-                        // separator.
-                        var path = filePath + "\\" + "cache.json";
+                        var path = System.IO.Path.Combine(filePath, "cache.json");
                         // Unicode escaping is turned off so that Chinese text stays readable in
                         // the saved file.
                         await File.WriteAllTextAsync(path ?? "", node.ToJsonString(new System.Text.Json.JsonSerializerOptions
