@@ -8,7 +8,6 @@ namespace Aliyun.OSS
 {
     public class PutObjectResult
     {
-        public string ETag { get; set; }
     }
 
     public class OssObject
@@ -20,12 +19,10 @@ namespace Aliyun.OSS
     {
         private static readonly HttpClient Http = new();
         private readonly string _endpoint;
-        private readonly string _securityToken;
 
         public OssClient(string endpoint, string accessKeyId, string accessKeySecret, string securityToken)
         {
             _endpoint = endpoint.TrimEnd('/');
-            _securityToken = securityToken;
         }
 
         public PutObjectResult PutObject(string bucketName, string key, string fileToUpload)
@@ -33,7 +30,7 @@ namespace Aliyun.OSS
             using var file = File.OpenRead(fileToUpload);
             using var response = Http.Send(Request(HttpMethod.Put, bucketName, key, new StreamContent(file)));
             response.EnsureSuccessStatusCode();
-            return new PutObjectResult { ETag = response.Headers.ETag?.Tag };
+            return new PutObjectResult();
         }
 
         public OssObject GetObject(string bucketName, string key)
@@ -45,9 +42,7 @@ namespace Aliyun.OSS
 
         private HttpRequestMessage Request(HttpMethod method, string bucketName, string key, HttpContent content)
         {
-            var request = new HttpRequestMessage(method, $"http://{_endpoint}/{bucketName}/{key}") { Content = content };
-            request.Headers.Add("x-oss-security-token", _securityToken);
-            return request;
+            return new HttpRequestMessage(method, $"http://{_endpoint}/{bucketName}/{key}") { Content = content };
         }
     }
 }

@@ -27,9 +27,9 @@ namespace ExamServer.Tests.Speech
         {
             using var punc = LoadMixed();
 
-            // 好 and 吗 get their own marks; "Hello" is one token found as "hello"; "hel" is unknown;
+            // 好 and 吗 get their own marks; "hello" is one token; "hel" is unknown;
             // Latin words keep a space between them.
-            Assert.Equal("你好，吗？Hello world。 hel、", punc.GetResults("你好吗Hello world hel", 20));
+            Assert.Equal("你好，吗？hello world。 hel、", punc.GetResults("你好吗hello world hel", 20));
         }
 
         [Fact]

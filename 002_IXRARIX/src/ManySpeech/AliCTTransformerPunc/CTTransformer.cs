@@ -21,7 +21,7 @@ public class CTTransformer : IDisposable
     private readonly Dictionary<string, int> _tokenIds = new Dictionary<string, int>();
     private bool _disposed;
 
-    public CTTransformer(string modelFilePath, string configFilePath, string tokensFilePath, int threadsNum = 2, int batchSize = 1)
+    public CTTransformer(string modelFilePath, string configFilePath, string tokensFilePath, int threadsNum, int batchSize)
     {
         _puncModel = new PuncModel(modelFilePath, threadsNum);
         _confEntity = PreloadHelper.ReadJson(configFilePath);
@@ -32,7 +32,7 @@ public class CTTransformer : IDisposable
         }
     }
 
-    public string GetResults(string text, int splitSize = 20)
+    public string GetResults(string text, int splitSize)
     {
         List<string> words = SplitWords(text);
         var result = new StringBuilder();
@@ -64,16 +64,16 @@ public class CTTransformer : IDisposable
     /// <summary>
     /// One token per CJK character and one per run of other non-space characters.
     /// </summary>
-    public static List<string> SplitWords(string text)
+    private static List<string> SplitWords(string text)
     {
-        return TokenPattern.Matches(text ?? string.Empty).Select(m => m.Value).ToList();
+        return TokenPattern.Matches(text).Select(m => m.Value).ToList();
     }
 
     private static bool IsLatin(string word) => !Regex.IsMatch(word, @"^\p{IsCJKUnifiedIdeographs}$");
 
     private int ToId(string word)
     {
-        if (_tokenIds.TryGetValue(word, out int id) || _tokenIds.TryGetValue(word.ToLowerInvariant(), out id))
+        if (_tokenIds.TryGetValue(word, out int id))
         {
             return id;
         }
