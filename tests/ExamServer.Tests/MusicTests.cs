@@ -153,11 +153,13 @@ namespace ExamServer.Tests
         public async Task PushAllMusicAi_StoresTheFileSubmitsTheRecordMarksItPushedAndSyncsTheCenter()
         {
             var wav = Wav(200);
-            await UploadAsync("EP::T1::Q1", "rec-p.wav", wav);
+            await UploadAsync("EP::T1::Q1", "rec-p.wav", wav, "学生 一+二");
             var pushed = await _fx.PostAsync("/music-ai-manage/push-all-music-ai", new { evaluationId = "EP" });
             Assert.Single(pushed["data"].AsArray());
 
+            // pushed 2 needs the stand-in's {success:1}, which it computes from the AES-decrypted record.
             Assert.True(await Poll.UntilAsync(() => Record("EP::T1::Q1").pushed == 2), "record not pushed");
+            Assert.Equal("学生 一+二", $"{Submitted().Single(r => $"{r["thirdAnswerId"]}" == "EP::T1::Q1")["thirdStudentName"]}");
             Assert.Equal(wav, File.ReadAllBytes(Path.Combine(_fx.CloudData, "oss", "exam-records", "exam", "record", "rec-p.wav")));
             Assert.EndsWith("/oss/exam/record/rec-p.wav", Record("EP::T1::Q1").ossUrl);
             Assert.True(await Poll.UntilAsync(() => CenterPushes("EP::T1::Q1").Any(r => (int)r["pushed"] == 2)), "center not synced");
@@ -215,18 +217,6 @@ namespace ExamServer.Tests
         }
 
         // ---- the rules they rest on ----
-
-        [Fact]
-        public async Task AesText_MadeByTheServer_DecryptsInTheStandIn_AndItsAnswersInTheServer()
-        {
-            await UploadAsync("EA::T1::Q1", "rec-a.wav", Wav(50), "学生 一+二");
-            await _fx.PostAsync("/music-ai-manage/push-all-music-ai", new { evaluationId = "EA" });
-
-            // pushed 2 needs the stand-in's {success:1}, which it computes from the decrypted record.
-            Assert.True(await Poll.UntilAsync(() => Record("EA::T1::Q1").pushed == 2), "record not pushed");
-            var submitted = Submitted().Single(r => $"{r["thirdAnswerId"]}" == "EA::T1::Q1");
-            Assert.Equal("学生 一+二", $"{submitted["thirdStudentName"]}");
-        }
 
         [Fact]
         public async Task SongCache_KeepsACurrentSongAndRemovesOneTheCloudDropped()

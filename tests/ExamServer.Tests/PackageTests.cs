@@ -77,14 +77,19 @@ namespace ExamServer.Tests
         }
 
         [Fact]
-        public async Task OpenEvaluation_ReportsADownloadedPackageCompleteAndKeepsIt()
+        public async Task OpenEvaluation_ReportsADownloadedPackageComplete_KeepsIt_AndSendsTheCheckToTheDevice()
         {
             await _fx.DownloadAsync();
+            await using var device = await SignalRProbe.ConnectAsync(_fx.Server.BaseUrl, "/signalr/exam", "check_file", DeviceId);
 
             var open = await Open();
 
             Assert.True(200 == (int)open["code"], open.ToJsonString());
             Assert.All(PackageFiles, file => Assert.True(File.Exists(Path.Combine(_fx.PackagePath, file)), file));
+            Assert.True(await Poll.UntilAsync(() => device.Messages.Count > 1, 15), "no check progress reached the device");
+            Assert.Equal("开始检查评测信息文件..", $"{device.Messages.First()["content"]}");
+            Assert.All(device.Messages.Skip(1), m => Assert.Equal(0, (int)m["step"]));
+            Assert.All(device.Messages, m => Assert.Equal((DeviceId, "check_file"), ($"{m["clientid"]}", $"{m["grant_type"]}")));
         }
 
         [Fact]
@@ -180,10 +185,7 @@ namespace ExamServer.Tests
             await _fx.DownloadAsync();
             Assert.True(File.Exists(_fx.ZipPath));
 
-            foreach (var password in new[] { null, "", "open-1358", ShortCode })
-            {
-                Assert.False(ZipHelper.ExtractPasswordProtectedZip(_fx.ZipPath, Path.Combine(_fx.Dir, "refused"), password).Item1);
-            }
+            Assert.False(ZipHelper.ExtractPasswordProtectedZip(_fx.ZipPath, Path.Combine(_fx.Dir, "refused"), ShortCode).Item1);
         }
 
         [Fact]

@@ -6,8 +6,8 @@ using static ExamServer.Tests.PackageFixture;
 namespace ExamServer.Tests
 {
     /// <summary>
-    /// The progress messages of download-package and open-evaluation on /signalr/exam (J29), and
-    /// the push services' notices to teachers on /signalr/notify (J30).
+    /// The progress messages of download-package on /signalr/exam (J29; open-evaluation's are in
+    /// PackageTests), and the push services' notices to teachers on /signalr/notify (J30).
     /// </summary>
     [Collection("rounds")]
     public class RoundSignalRTests
@@ -29,20 +29,6 @@ namespace ExamServer.Tests
             Assert.True(await Poll.UntilAsync(() => device.Messages.Any(m => $"{m["content"]}" == "评测数据压缩包创建成功！"), 15));
             Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, device.Messages.Select(m => (int)m["step"]).Distinct().Order());
             Assert.All(device.Messages, m => Assert.Equal(("device-j29", "download_file"), ($"{m["clientid"]}", $"{m["grant_type"]}")));
-        }
-
-        [Fact]
-        public async Task OpenEvaluation_SendsTheCheckToTheDevice()
-        {
-            await _fx.DownloadAsync();
-            await using var device = await Connect("/signalr/exam", "check_file", "device-j29-open");
-
-            await _fx.PostAsync("/manage/open-evaluation", new { evaluationId = EvaluationId, openCode = OpenCode, shortCode = ShortCode, deviceId = "device-j29-open" });
-
-            Assert.True(await Poll.UntilAsync(() => device.Messages.Count > 1, 15));
-            Assert.Equal("开始检查评测信息文件..", $"{device.Messages.First()["content"]}");
-            Assert.All(device.Messages.Skip(1), m => Assert.Equal(0, (int)m["step"]));
-            Assert.All(device.Messages, m => Assert.Equal(("device-j29-open", "check_file"), ($"{m["clientid"]}", $"{m["grant_type"]}")));
         }
 
         [Fact]

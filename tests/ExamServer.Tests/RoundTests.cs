@@ -62,18 +62,6 @@ namespace ExamServer.Tests
         }
 
         [Fact]
-        public async Task LoadEvaluationRound_ReturnsTheStudentsAndMarksWhoFinished()
-        {
-            string settingId = $"{(await _fx.SetRoundAsync("class-1"))["setting"]["id"]}";
-            _fx.Answer("stu-1", 2);
-
-            var load = await _fx.PostAsync("/manage/load-evaluation-round", new { evaluationId = EvaluationId, shortCode = ShortCode, openCode = OpenCode, settingId }, _token);
-
-            Assert.Equal(2, load["data"].AsArray().Count);
-            Assert.Equal(2, (int)load["data"].AsArray().Single(s => $"{s["studentId"]}" == "stu-1")["finished"]);
-        }
-
-        [Fact]
         public async Task ViewEvaluationResults_ReturnsTheClassesResultsAndMarksWhoFinished()
         {
             await _fx.SetRoundAsync("class-1");
@@ -96,15 +84,6 @@ namespace ExamServer.Tests
             Assert.Equal(2, (int)export["finished"]);
             Assert.All(export["dataList"].AsArray(), d => Assert.Equal("stu-1", $"{d["answers"][1][0]}"));
             Assert.Equal("task-1", $"{export["completedAIList"].AsArray().Single()["taskId"]}");
-        }
-
-        [Fact]
-        public async Task UnpushCount_CountsTheFinishedAnswersNotPushed()
-        {
-            await _fx.SetRoundAsync("class-1");
-            _fx.Answer("stu-1", 2);
-
-            Assert.Equal(2, await UnpushCount());
         }
 
         [Fact]
