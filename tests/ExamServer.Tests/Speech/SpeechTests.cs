@@ -54,7 +54,7 @@ namespace ExamServer.Tests.Speech
         [Fact]
         public async Task RecognizeDi_RecognizesAFileOrAFolderOfWavFiles_AndRejectsAnyOtherPath()
         {
-            string folder = Path.Combine(_fx.Dir, "di");
+            string folder = Path.Combine(_fx.Workspace, "upload", "di");
             WriteWav(Path.Combine(folder, "one.wav"), 4000);
             WriteWav(Path.Combine(folder, "two.wav"), 8000);
 
@@ -70,12 +70,20 @@ namespace ExamServer.Tests.Speech
 
             var (bad, _) = await PostAsync("/speech/recognize-di", JsonContent.Create(new { wavFilePath = Path.Combine(folder, "none") }));
             Assert.Equal(HttpStatusCode.BadRequest, bad);
+
+            // A path relative to the workspace is read; a file outside the workspace is not.
+            var (relative, _) = await PostAsync("/speech/recognize-di", JsonContent.Create(new { wavFilePath = "upload/di/one.wav" }));
+            Assert.Equal(HttpStatusCode.OK, relative);
+            string outside = Path.Combine(_fx.Dir, "outside.wav");
+            WriteWav(outside, 4000);
+            var (refused, _) = await PostAsync("/speech/recognize-di", JsonContent.Create(new { wavFilePath = outside }));
+            Assert.Equal(HttpStatusCode.BadRequest, refused);
         }
 
         [Fact]
         public async Task RecognizeConcurrentTest_RunsTheRequestedNumberOfRecognitions()
         {
-            string wav = Path.Combine(_fx.Dir, "concurrent.wav");
+            string wav = Path.Combine(_fx.Workspace, "upload", "concurrent.wav");
             WriteWav(wav, 4000);
 
             var (status, body) = await PostAsync("/speech/recognize-concurrent-test", JsonContent.Create(new { wavFilePath = wav, concurrentCount = 4 }));
@@ -85,6 +93,11 @@ namespace ExamServer.Tests.Speech
             var results = body["results"].AsArray();
             Assert.Equal(new[] { 1, 2, 3, 4 }, results.Select(r => (int)r["taskId"]).Order());
             Assert.All(results, r => Assert.EndsWith("samples 4000 seconds 0.25", $"{r["result"][0]}"));
+
+            string outside = Path.Combine(_fx.Dir, "concurrent.wav");
+            WriteWav(outside, 4000);
+            var (refused, _) = await PostAsync("/speech/recognize-concurrent-test", JsonContent.Create(new { wavFilePath = outside, concurrentCount = 1 }));
+            Assert.Equal(HttpStatusCode.BadRequest, refused);
         }
 
         [Fact]
@@ -99,6 +112,13 @@ namespace ExamServer.Tests.Speech
             Assert.Equal("samples 4000， seconds 0.25，", $"{body["text"]}");
             Assert.True((bool)body["fileSaved"]);
             Assert.Equal(wav, File.ReadAllBytes(Path.Combine(_fx.Workspace, "upload", "speech", "saved.wav")));
+
+            // A save path outside the workspace is not written; the text still comes back.
+            string outside = Path.Combine(_fx.Dir, "saved-outside.wav");
+            var (kept, refused) = await UploadAsync(wav, outside);
+            Assert.Equal(HttpStatusCode.OK, kept);
+            Assert.False((bool)refused["fileSaved"]);
+            Assert.False(File.Exists(outside));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using IXRARIX.ExamASR.Services;
+using IXRARIX.ExamServer.Controllers;
 using IXRARIX.ExamServer.DI;
 using IXRARIX.ExamServer.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -61,7 +62,7 @@ namespace IXRARIX.ExamASR.Controllers
         {
             try
             {
-                var wavFilePath = request?.WavFilePath;
+                var wavFilePath = WorkspacePath(request?.WavFilePath);
                 var language = request?.Language ?? "auto";
                 var useTextNorm = request?.UseTextNorm ?? true;
 
@@ -90,14 +91,14 @@ namespace IXRARIX.ExamASR.Controllers
                 }
                 else
                 {
-                    return BadRequest(new { error = "无效的音频路径: " + wavFilePath });
+                    return BadRequest(new { error = "无效的音频路径: " + request?.WavFilePath });
                 }
 
                 var start_time = DateTime.Now;
                 var resultStr = await _asrService.RecognizeAsync(samples, language, useTextNorm);
                 var end_time = DateTime.Now;
                 double elapsed_ms = (end_time - start_time).TotalMilliseconds;
-                double rtf = elapsed_ms / total_duration.TotalMilliseconds;
+                double rtf = total_duration.TotalMilliseconds > 0 ? elapsed_ms / total_duration.TotalMilliseconds : 0;
 
                 _logger.LogInformation($"识别完成: 耗时 {elapsed_ms}ms, RTF: {rtf:F4}");
 
@@ -127,14 +128,14 @@ namespace IXRARIX.ExamASR.Controllers
         {
             try
             {
-                var wavFilePath = request?.WavFilePath;
+                var wavFilePath = WorkspacePath(request?.WavFilePath);
                 var concurrentCount = request?.ConcurrentCount ?? 3;
                 var language = request?.Language ?? "auto";
                 var useTextNorm = request?.UseTextNorm ?? true;
 
                 if (!System.IO.File.Exists(wavFilePath))
                 {
-                    return BadRequest(new { error = "文件不存在: " + wavFilePath });
+                    return BadRequest(new { error = "文件不存在: " + request?.WavFilePath });
                 }
 
                 // 创建多个并发任务
@@ -214,7 +215,7 @@ namespace IXRARIX.ExamASR.Controllers
                 {
                     // 先读取文件内容到内存
                     byte[] fileBytes = new byte[stream.Length];
-                    await stream.ReadAsync(fileBytes, 0, fileBytes.Length);
+                    await stream.ReadExactlyAsync(fileBytes, 0, fileBytes.Length);
 
                     // 保存到临时文件（保留上传文件的扩展名，NAudio 按扩展名选择读取方式）
                     string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Path.GetExtension(file.FileName));
@@ -230,7 +231,7 @@ namespace IXRARIX.ExamASR.Controllers
                         var resultStr = await _asrService.RecognizeAsync(samples, "auto", true);
                         var endTime = DateTime.Now;
                         double elapsedMilliseconds = (endTime - startTime).TotalMilliseconds;
-                        double rtf = elapsedMilliseconds / duration.TotalMilliseconds;
+                        double rtf = duration.TotalMilliseconds > 0 ? elapsedMilliseconds / duration.TotalMilliseconds : 0;
 
                         // 清理临时文件
                         if (System.IO.File.Exists(tempPath))
@@ -267,7 +268,7 @@ namespace IXRARIX.ExamASR.Controllers
                                 // 重置流位置到开头
                                 stream.Position = 0;
                                 
-                                savedFilePath = Path.Combine(_connectionService.workspacePath, path);
+                                savedFilePath = WorkspacePath(path) ?? throw new UnauthorizedAccessException("保存路径不在工作区内: " + path);
                                 
                                 // 确保目录存在
                                 var directoryPath = Path.GetDirectoryName(savedFilePath);
@@ -321,6 +322,19 @@ namespace IXRARIX.ExamASR.Controllers
                 _logger.LogError(ex, "处理上传文件失败: {fileName}", file.FileName);
                 return StatusCode(500, new { error = "音频文件处理失败", message = ex.Message });
             }
+        }
+
+        /// <summary>
+        /// 相对工作区的路径（或工作区内的绝对路径）的完整路径；工作区之外的路径返回 null
+        /// </summary>
+        private string WorkspacePath(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                return null;
+            }
+            var fullPath = Path.GetFullPath(Path.Combine(_connectionService.workspacePath, path));
+            return FrameworkController.IsInsideFolder(_connectionService.workspacePath, fullPath) ? fullPath : null;
         }
 
         /// <summary>

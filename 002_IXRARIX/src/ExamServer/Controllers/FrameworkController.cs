@@ -118,7 +118,7 @@ namespace IXRARIX.ExamServer.Controllers
             return Ok(true);
         }
 
-        private static bool IsInsideFolder(string baseFolder, string filePath)
+        internal static bool IsInsideFolder(string baseFolder, string filePath)
         {
             var root = Path.GetFullPath(baseFolder);
             if (!root.EndsWith(Path.DirectorySeparatorChar))
@@ -214,12 +214,13 @@ namespace IXRARIX.ExamServer.Controllers
                     }
                     finally
                     {
-                        // 清理临时文件
-                        if (System.IO.File.Exists(file.FileName))
+                        // 清理临时文件（只在临时目录中按上传文件名查找）
+                        var tempFile = Path.Combine(Path.GetTempPath(), Path.GetFileName(file.FileName));
+                        if (System.IO.File.Exists(tempFile))
                         {
                             try
                             {
-                                System.IO.File.Delete(file.FileName);
+                                System.IO.File.Delete(tempFile);
                             }
                             catch { }
                         }
