@@ -92,8 +92,12 @@ namespace ExamServer.Tests
         public async Task UploadFile_StoresTheRecordingItsJsonAndTheRecord()
         {
             var wav = Wav(100);
+            // A file of the same name in the server's own folder is none of the upload's.
+            string sameName = Path.Combine(_fx.ContentRoot, "rec-u.wav");
+            File.WriteAllText(sameName, "not the upload");
             await UploadAsync("EU::T1::Q1", "rec-u.wav", wav);
 
+            Assert.True(File.Exists(sameName));
             Assert.Equal(wav, File.ReadAllBytes(Path.Combine(_fx.Workspace, "upload", "music", "record", "EU", "rec-u.wav")));
             var json = JsonNode.Parse(File.ReadAllText(Path.Combine(_fx.Workspace, "answer", "music", "record", "EU", "S1.json")));
             Assert.Equal("EU::T1::Q1", $"{json["thirdAnswerId"]}");
@@ -183,6 +187,9 @@ namespace ExamServer.Tests
         public async Task DownloadMusicCache_DownloadsTheMissingSongsIntoTheWorkspace()
         {
             await using var device = await SignalRProbe.ConnectAsync(_fx.Server.BaseUrl, "/signalr/exam", "download_music", "dev-1");
+            // What an earlier, larger download left at a song's place is replaced whole.
+            Directory.CreateDirectory(CacheDir);
+            File.WriteAllBytes(Path.Combine(CacheDir, "g2-b.wav"), new byte[4096]);
             var download = await CheckAndDownloadAsync("E-download", "S2");
 
             Assert.Equal((2, 0), ((int)download["downloadCount"], (int)download["downloadErrorCount"]));

@@ -156,7 +156,7 @@ public class MusicAIDownloadManager
     {
         try
         {
-            var response = await httpClient.GetAsync(task.url);
+            using var response = await httpClient.GetAsync(task.url);
 
             // 检查HTTP响应是否成功
             if (response.IsSuccessStatusCode)
@@ -168,7 +168,7 @@ public class MusicAIDownloadManager
                     string fullPath = GetSaveFilePath(savePath, task.name);
                     // The name check in GetSaveFilePath runs before the file is opened, so a
                     // rejected name throws and is counted as a failure.
-                    using (var fs = File.OpenWrite(fullPath))
+                    using (var fs = File.Create(fullPath))
                     {
                         await sourceStream.CopyToAsync(fs);
 
