@@ -23,8 +23,9 @@ namespace IXRARIX.ExamServer.Filters
             int timeZone = 8;
             bool sen = false;
 
-            //获取统授权属性
-            AuthTokenAttribute? attribute = context.ActionDescriptor.EndpointMetadata.OfType<AuthTokenAttribute>().FirstOrDefault();
+            //获取统授权属性: the metadata runs from the controller to the action, so the last one is the
+            // most specific and an action's roles win over its controller's.
+            AuthTokenAttribute? attribute = context.ActionDescriptor.EndpointMetadata.OfType<AuthTokenAttribute>().LastOrDefault();
             
             // Only endpoints marked with AuthTokenAttribute demand a valid token. Unmarked
             // endpoints always pass, and get either the token's identity or a visitor identity.
@@ -89,14 +90,15 @@ namespace IXRARIX.ExamServer.Filters
                     bool ok = false;
 
                     // Each "roles" claim gives one entry. A token without one gives an empty list,
-                    // which fails the intersection below.
+                    // which fails the intersection below when the attribute names roles.
                     roles = tocken.Claims
                         .Where(c => c.Type.Equals("roles"))
                         .Select(x => x.Value)
                         .ToList();
 
-                    // With the attribute, at least one token role must also be in attribute.Roles.
-                    // A null attribute.Roles rejects every token. Without the attribute, any valid
+                    // With the attribute, at least one token role must also be in attribute.Roles;
+                    // an attribute without roles (an empty array) accepts any valid token, and a
+                    // null attribute.Roles rejects every token. Without the attribute, any valid
                     // token is accepted.
                     if (attribute != null)
                     {
@@ -104,7 +106,7 @@ namespace IXRARIX.ExamServer.Filters
                         {
                             if (attribute.Roles != null)
                             {
-                                if (attribute.Roles.Intersect(roles).Any())
+                                if (attribute.Roles.Length == 0 || attribute.Roles.Intersect(roles).Any())
                                 {
                                     ok = true;
                                 }
