@@ -31,7 +31,13 @@ namespace IXRARIX.ExamServer.Controllers
                 uip = $"{HttpContext.Connection.RemoteIpAddress}";
             }
 
-            if (uip.Contains("::"))
+            // An IPv4 client on a dual-mode socket keeps its IPv4 address; only IPv6 loopback
+            // becomes 127.0.0.1.
+            if (System.Net.IPAddress.TryParse(uip, out var address) && address.IsIPv4MappedToIPv6)
+            {
+                uip = $"{address.MapToIPv4()}";
+            }
+            else if (uip == "::1")
             {
                 uip = "127.0.0.1";
             }

@@ -494,8 +494,8 @@ public static class IndexService
                     zip_msg = res.zipMsg;
                 }
 
-                //特定标记不影响业务
-                serverDevice.networks.ForEach(x =>
+                //特定标记不影响业务（内存中没有服务器设备时只生成脚本）
+                serverDevice?.networks.ForEach(x =>
                 {
                     x.primary = 0;
                     x.batscriptZip = null;
@@ -510,14 +510,17 @@ public static class IndexService
 
                 #region 缓存/数据库处理
 
-                //更新集中服务设备信息
-                connectionService.serverDevice = serverDevice;
+                if (serverDevice is not null)
+                {
+                    //更新集中服务设备信息
+                    connectionService.serverDevice = serverDevice;
+                    //更新内存中数据
+                    _memoryCache.Set(Constant._KeyServerDevice, serverDevice);
+                    //更新设备数据库
+                    _liteDBFactory.GetLiteDatabase("Master").GetCollection<ServerDevice>().Upsert(serverDevice);
+                }
                 //更新集中服务主网卡信息
                 connectionService.primaryNetwork = primaryNetwork;
-                //更新内存中数据
-                _memoryCache.Set(Constant._KeyServerDevice, serverDevice);
-                //更新设备数据库
-                _liteDBFactory.GetLiteDatabase("Master").GetCollection<ServerDevice>().Upsert(serverDevice);
                 //更新网络数据库，先清除所有的网络信息，再存储主网卡数据
                 _liteDBFactory.GetLiteDatabase("Master").GetCollection<Network>().DeleteAll();
                 // The Network collection is cleared first, so it only ever holds the chosen
@@ -676,9 +679,8 @@ public static class IndexService
                 Match match = Regex.Match(memTotalLine, @"\d+");
                 if (match.Success)
                 {
-                    // MemTotal in /proc/meminfo is in kB, while the Windows and macOS branches
-                    // store bytes, so ram units differ per platform.
-                    ram = long.Parse(match.Value);
+                    // MemTotal in /proc/meminfo is in kB; ram holds bytes, as on Windows and macOS.
+                    ram = long.Parse(match.Value) * 1024;
                 }
             }
         }
@@ -969,13 +971,15 @@ public static class IndexService
 
     /// <summary>
     /// Returns the connection's remote address as text; with no address the interpolation gives an
-    /// empty string.
+    /// empty string. An IPv4 client on a dual-mode socket keeps its IPv4 address; only IPv6
+    /// loopback becomes 127.0.0.1.
     /// </summary>
     public static string GetIP(HttpContext httpContext)
     {
-        string RemoteIp = $"{httpContext.Connection.RemoteIpAddress}";
+        IPAddress address = httpContext.Connection.RemoteIpAddress;
+        string RemoteIp = $"{(address?.IsIPv4MappedToIPv6 == true ? address.MapToIPv4() : address)}";
 
-        if (RemoteIp.Contains("::"))
+        if (RemoteIp == "::1")
         {
             RemoteIp = "127.0.0.1";
         }
@@ -1035,9 +1039,8 @@ public static class IndexService
                             }
                             else
                             {
-                                // Index 1 assumes the cookie value holds at least one "-"; a value
-                                // without one throws IndexOutOfRangeException here.
-                                string cookieIp = cookie.Value.Split("-")[1];
+                                // A value without a "-" has no IP part and matches no IP.
+                                string cookieIp = cookie.Value.Split("-").ElementAtOrDefault(1) ?? string.Empty;
                                 
                                 if (cookieIp.Equals(IP))
                                 {
@@ -1064,7 +1067,7 @@ public static class IndexService
 
                     if (cookie.Value.Equals(fingerprint))
                     {
-                        _memoryCache.TryGetValue<JsonNode>("device:" + fingerprint + ":" + IP, out JsonNode device2);
+                        _memoryCache.TryGetValue<string>("device:" + fingerprint + ":" + IP, out string device2);
                         if (device2 != null)
                         {
                             status = 2;
