@@ -31,13 +31,16 @@ namespace CloudStandIn
                     : new JsonObject { ["code"] = "200", ["msg"] = "OK", ["evaluation"] = evaluation };
             });
 
-            // The container is the folder of {data}/blob/ named after the owner the grant is asked for.
-            app.MapPost("/blob/sas-read", (HttpContext context, JsonObject body) => new JsonObject
-            {
-                ["url"] = $"{context.Request.Scheme}://{context.Request.Host}/blob",
-                ["name"] = $"{body["serverId"]}",
-                ["sas"] = $"sp=r&sr=c&owner={Uri.EscapeDataString($"{body["serverId"]}")}"
-            });
+            // The container is the folder of {data}/blob/ named after the owner the grant is asked for;
+            // an owner without one gets no grant (404).
+            app.MapPost("/blob/sas-read", (HttpContext context, JsonObject body) => Directory.Exists(data.PathOf("blob", $"{body["serverId"]}"))
+                ? Results.Json(new JsonObject
+                {
+                    ["url"] = $"{context.Request.Scheme}://{context.Request.Host}/blob",
+                    ["name"] = $"{body["serverId"]}",
+                    ["sas"] = $"sp=r&sr=c&owner={Uri.EscapeDataString($"{body["serverId"]}")}"
+                })
+                : Results.NotFound());
             app.MapGet("/blob/{name}/{**path}", (string name, string path) =>
             {
                 string file = data.PathOf("blob", name, path);

@@ -52,6 +52,16 @@ namespace ExamServer.Tests
 
             check = await Post("check-evaluation", new { shortCode = ShortCode, evaluationId = EvaluationId, checkCenter = "1" });
             Assert.Equal(2, (int)check["checkResult"]["status"]);
+
+            // A local copy without a data hash is told to update its data.
+            using (var db = _fx.OpenDb())
+            {
+                var local = db.GetCollection<EvaluationClient>().FindById(EvaluationId);
+                local.dataHash = null;
+                db.GetCollection<EvaluationClient>().Update(local);
+            }
+            check = await Post("check-evaluation", new { shortCode = ShortCode, evaluationId = EvaluationId, checkCenter = "1" });
+            Assert.Contains(check["checkResult"]["errorMsgs"].AsArray(), m => $"{m}" == "数据包校验失败，需要更新数据包！");
         }
 
         [Fact]
@@ -73,6 +83,20 @@ namespace ExamServer.Tests
             foreach (var file in PackageFiles)
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(_fx.PackagePath, file)), File.ReadAllBytes(Path.Combine(extracted, file)));
+            }
+
+            // Without a read grant from the center the downloaded package stays as it is.
+            string container = Path.Combine(_fx.CloudData, "blob", SchoolId);
+            Directory.Move(container, container + "-away");
+            try
+            {
+                var refused = await _fx.PostAsync("/manage/download-package", new { evaluationId = EvaluationId, shortCode = ShortCode, deviceId = DeviceId });
+                Assert.Equal(1, (int)refused["code"]);
+                Assert.All(PackageFiles, file => Assert.True(File.Exists(Path.Combine(_fx.PackagePath, file)), file));
+            }
+            finally
+            {
+                Directory.Move(container + "-away", container);
             }
         }
 

@@ -527,6 +527,9 @@ public class ManageController : BaseController
             }
             catch (Exception ex)
             {
+                _logger.LogError(ex, "评测活动清理失败");
+                code = 500;
+                msg = ex.Message;
             }
             try
             {
@@ -541,6 +544,9 @@ public class ManageController : BaseController
             }
             catch (Exception ex)
             {
+                _logger.LogError(ex, "评测活动清理失败");
+                code = 500;
+                msg = ex.Message;
             }
         }
         else
@@ -549,8 +555,8 @@ public class ManageController : BaseController
             msg = "未找到评测活动！";
         }
 
-        // Any non-zero del reports success, even when one of the two try blocks failed part way.
-        if (del > 0)
+        // A non-zero del reports success unless one of the two try blocks failed part way.
+        if (del > 0 && code != 500)
         {
             code = 200;
             msg = "评测活动清理成功！";
@@ -589,7 +595,7 @@ public class ManageController : BaseController
                 try
                 {
                     // Each folder counts toward del only if it existed. One failure in this try
-                    // block skips all the folders after it.
+                    // block skips all the folders after it and reports the cleanup as failed.
                     string evaluationPath =
                         Path.Combine($"{_connectionService.workspacePath}", "download", "package", evaluationId);
                     if (Directory.Exists(evaluationPath))
@@ -632,6 +638,9 @@ public class ManageController : BaseController
                 }
                 catch (Exception ex)
                 {
+                    _logger.LogError(ex, "评测活动清理失败");
+                    code = 500;
+                    msg = ex.Message;
                 }
 
                 try
@@ -666,7 +675,9 @@ public class ManageController : BaseController
                 }
                 catch (Exception ex)
                 {
-                    
+                    _logger.LogError(ex, "评测活动清理失败");
+                    code = 500;
+                    msg = ex.Message;
                 }
             }
             else
@@ -681,7 +692,7 @@ public class ManageController : BaseController
             msg = "未找到评测活动！";
         }
 
-        if (del > 0)
+        if (del > 0 && code != 500)
         {
             code = 200;
             msg = "评测活动清理成功！";
@@ -789,9 +800,6 @@ public class ManageController : BaseController
                             {
                                 serverId = evaluationFromCenter.ownerId ?? ""
                             });
-                        // If the grant request fails, sas, url and cnt stay empty. The downloads
-                        // below then use URLs built from those empty parts, and their failures are
-                        // collected as error messages.
                         var sas = string.Empty;
                         var url = string.Empty;
                         var cnt = string.Empty;
@@ -829,6 +837,16 @@ public class ManageController : BaseController
                                 total = total,
                                 content = $"获取云端下载授权=>{statusMean}"
                             }, true);
+                        // Without a read grant nothing can be downloaded: the local package and
+                        // record are kept as they are.
+                        if (status != Constant._Message_status_success)
+                        {
+                            errorMsgs.Add($"获取云端下载授权=>{statusMean}");
+                            result.checkError = result.errorMsgs.Count();
+                            result.checkSuccess = result.successMsgs.Count();
+                            result.checkTotal = result.checkSuccess + result.checkError;
+                            return Ok(new { code = 1, msg = "下载失败！", data = result });
+                        }
 
 
                         var httpClient = _httpClientFactory.CreateClient();
@@ -1011,7 +1029,7 @@ public class ManageController : BaseController
                                     };
                                     await Parallel.ForEachAsync(paper.blobs, parallelOptions, async (blob, cancellationToken) =>
                                     {
-                                        currCount++;
+                                        Interlocked.Increment(ref currCount);
                                         // Bytes are divided by 1024 twice and rounded to 2 places.
                                         // Example: 3,145,728 bytes becomes 3.0.
                                         double size = Math.Round((blob.size * 1.00 / 1024 / 1024), 2);
@@ -1069,7 +1087,7 @@ public class ManageController : BaseController
                                                 // A failed blob is recorded with its HTTP status and
                                                 // body but does not stop the others. The whole
                                                 // download is then reported as failed at the end.
-                                                errorMsgs.Add(
+                                                lock (errorMsgs) errorMsgs.Add(
                                                     $"[{typeName}]{activity.activityName},{paper.paperName},{blob.path}文件下载失败，{blobMessage.StatusCode},{resData}");
                                                 await _signalRExamServerHub.SendMessage(_memoryCache, _logger,
                                                     deviceId,
@@ -1089,7 +1107,7 @@ public class ManageController : BaseController
                                         }
                                         catch (Exception ex)
                                         {
-                                            errorMsgs.Add(
+                                            lock (errorMsgs) errorMsgs.Add(
                                                 $"[{typeName}]{activity.activityName},{paper.paperName},{blob.path}文件下载错误，{ex.Message}");
                                             await _signalRExamServerHub.SendMessage(_memoryCache, _logger,
                                                 deviceId,
@@ -1129,7 +1147,7 @@ public class ManageController : BaseController
                                 };
                                 await Parallel.ForEachAsync(evaluationPaper.blobs, parallelOptions, async (blob, cancellationToken) =>
                                 {
-                                    currCount++;
+                                    Interlocked.Increment(ref currCount);
                                     double size = Math.Round((blob.size * 1.00 / 1024 / 1024), 2);
                                     var fileName = Path.GetFileName(blob.path);
                                     try
@@ -1175,7 +1193,7 @@ public class ManageController : BaseController
                                         {
                                             var resData =
                                                 await blobMessage.Content.ReadAsStringAsync(cancellationToken);
-                                            errorMsgs.Add(
+                                            lock (errorMsgs) errorMsgs.Add(
                                                 $"{evaluationExam.subjectName},{evaluationPaper.paperName},{blob.path}文件下载失败，{blobMessage.StatusCode},{resData}");
                                             await _signalRExamServerHub.SendMessage(_memoryCache, _logger,
                                                 deviceId,
@@ -1195,7 +1213,7 @@ public class ManageController : BaseController
                                     }
                                     catch (Exception ex)
                                     {
-                                        errorMsgs.Add(
+                                        lock (errorMsgs) errorMsgs.Add(
                                             $"{evaluationExam.subjectName},{evaluationPaper.paperName},{blob.path}文件下载错误，{ex.Message}");
                                         await _signalRExamServerHub.SendMessage(_memoryCache, _logger,
                                             deviceId,
@@ -2214,15 +2232,15 @@ public class ManageController : BaseController
             {
                 var evaluationClients = _liteDBFactory.GetLiteDatabase("Master")
                     .GetCollection<EvaluationRoundSetting>()
-                    .FindAll();
+                    .Find(x => x.evaluationId.Equals(evaluationClient.id));
                 if (evaluationClients != null && evaluationClients.Count() > 0)
                 {
                     var evaluationSettings = evaluationClients.ToList();
                     foreach (var evaluationSetting in evaluationSettings)
                     {
-                        // Every stored round setting is deactivated, across all evaluations, not
-                        // just this one. This happens before the class check below, so it takes
-                        // effect even when that check rejects the setting.
+                        // Every stored round setting of this evaluation is deactivated. This happens
+                        // before the class check below, so it takes effect even when that check
+                        // rejects the setting.
                         evaluationSetting.activate = 0;
                     }
                     _liteDBFactory.GetLiteDatabase("Master")

@@ -610,7 +610,7 @@ namespace IXRARIX.ExamServer.Services
                     errorMsgs.Add($"文件包校验失败，需要更新文件包！");
 
                 }
-                if (evaluationLocal.dataTime < evaluationCloud.dataTime || evaluationLocal.dataSize != evaluationCloud.dataSize || evaluationLocal.paperCount != evaluationCloud.paperCount || !evaluationLocal.dataHash.Equals(evaluationCloud.dataHash))
+                if (evaluationLocal.dataTime < evaluationCloud.dataTime || evaluationLocal.dataSize != evaluationCloud.dataSize || evaluationLocal.paperCount != evaluationCloud.paperCount || !(evaluationLocal.dataHash ?? "").Equals(evaluationCloud.dataHash))
                 {
                     grant_type_data = 1;
                     errorMsgs.Add($"数据包校验失败，需要更新数据包！");
