@@ -55,7 +55,10 @@ namespace ExamServer.Tests
             _fx.Answer("stu-1", 1, survey: true);
             var left = await Connect("/signalr/notify", "exam_notify", "teacher-left");
             await left.StopAsync();
+            // The teacher's page is reloaded: the new connection comes before the old one closes.
+            var reloaded = await Connect("/signalr/notify", "exam_notify", "teacher-1");
             await using var teacher = await Connect("/signalr/notify", "exam_notify", "teacher-1");
+            await reloaded.DisposeAsync();
 
             await _fx.PostAsync("/manage/manual-push", new { evaluationId = EvaluationId, openCode = OpenCode });
 

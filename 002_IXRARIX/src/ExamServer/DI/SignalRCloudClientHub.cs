@@ -42,12 +42,12 @@ public class SignalRCloudClientHub : BackgroundService
         var deviceId = device?.deviceId;
 
         var NotifyUrl = _configuration.GetValue<string>("ExamServer:NotifyUrl");
-        await StartHubConnectionAsync(deviceId, NotifyUrl);
+        await StartHubConnectionAsync(deviceId, NotifyUrl, stoppingToken);
 
 
     }
 
-    private async Task StartHubConnectionAsync(string deviceId, string NotifyUrl)
+    private async Task StartHubConnectionAsync(string deviceId, string NotifyUrl, CancellationToken stoppingToken)
     {
         // Despite the name this policy returns a fixed 10-second delay; with MaxRetryCount at
         // int.MaxValue automatic reconnects effectively never stop.
@@ -64,6 +64,8 @@ public class SignalRCloudClientHub : BackgroundService
                 logging.AddConsole();
             })
             .Build();
+        // The connection is released when the host stops.
+        stoppingToken.Register(() => _ = hubConnection.DisposeAsync());
 
         try
         {
@@ -113,14 +115,14 @@ public class SignalRCloudClientHub : BackgroundService
             int retryCount = 0;
             // Automatic reconnect only covers connections that were once established, so a failed
             // first StartAsync needs this manual loop: up to 360 tries 10 seconds apart, about one
-            // hour. The delay ignores stoppingToken, so shutdown does not interrupt it.
-            while (retryCount < 360)
+            // hour, or until the host stops.
+            while (retryCount < 360 && !stoppingToken.IsCancellationRequested)
             {
                 try
                 {
                     // 等待一段时间再重试  
-                    await Task.Delay(10000); // 10秒  
-                    await hubConnection.StartAsync();
+                    await Task.Delay(10000, stoppingToken); // 10秒  
+                    await hubConnection.StartAsync(stoppingToken);
                     _logger.LogInformation("SignalR连接成功（重试后）！");
                     break; // 成功连接后退出循环  
                 }

@@ -41,7 +41,7 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             {
                 c.Request.Query.TryGetValue("grant_type", out var grant_type);
                 c.Request.Query.TryGetValue("clientid", out var clientid);
-                await Groups.AddToGroupAsync(connid, grant_type);
+                await Groups.AddToGroupAsync(connid, grant_type.ToString());
                 if (!clientid.Equals(StringValues.Empty) && !grant_type.Equals(StringValues.Empty))
                 {
                     SignalRClient client = new SignalRClient()
@@ -152,7 +152,11 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             var c = _memoryCache.Get<SignalRClient>(Constant._KeySignalRExamClientConnects + ":" + connId);
             if (c != null) {
                 _memoryCache.Remove(Constant._KeySignalRExamClientConnects + ":" + connId);
-                _memoryCache.Remove(Constant._KeySignalRExamClientClients + ":" + c.clientid);
+                // A client that has connected again since keeps its entry.
+                if (_memoryCache.Get<SignalRClient>(Constant._KeySignalRExamClientClients + ":" + c.clientid)?.connid == connId)
+                {
+                    _memoryCache.Remove(Constant._KeySignalRExamClientClients + ":" + c.clientid);
+                }
                 await Groups.RemoveFromGroupAsync(connId, c.grant_type);
             }     
         }

@@ -44,7 +44,7 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             {
                 c.Request.Query.TryGetValue("grant_type", out var grant_type);
                 c.Request.Query.TryGetValue("clientid", out var clientid);
-                await Groups.AddToGroupAsync(connid, grant_type);
+                await Groups.AddToGroupAsync(connid, grant_type.ToString());
                 if (!clientid.Equals(StringValues.Empty) && !grant_type.Equals(StringValues.Empty))
                 {
                     SignalRClient client = new SignalRClient()
@@ -96,8 +96,12 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             if (c != null)
             {
                 _memoryCache.Remove(Constant._KeySignalRNotifyClientConnects + ":" + connId);
-                _memoryCache.Remove(Constant._KeySignalRNotifyClientClients + ":" + c.clientid);
-                _connectionService.teacherClients.Remove(c.clientid);
+                // A client that has connected again since keeps its entries.
+                if (_memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientClients + ":" + c.clientid)?.connid == connId)
+                {
+                    _memoryCache.Remove(Constant._KeySignalRNotifyClientClients + ":" + c.clientid);
+                    _connectionService.teacherClients.Remove(c.clientid);
+                }
                 await Groups.RemoveFromGroupAsync(connId, c.grant_type);
             }
         }
