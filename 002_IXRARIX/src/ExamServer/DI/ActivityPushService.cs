@@ -149,6 +149,11 @@ namespace IXRARIX.ExamServer.DI
                         batchBuffer.Clear();
                     }
                 }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                {
+                    // 服务停止：保留已收集的数据，由下方剩余数据处理推送
+                    break;
+                }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "活动批量处理数据时发生错误");
@@ -202,7 +207,7 @@ namespace IXRARIX.ExamServer.DI
                         // Releasing in finally frees the slot even when the push throws.
                         _concurrencyLimiter.Release();
                     }
-                }, cancellationToken);
+                });
 
                 tasks.Add(task);
             }
@@ -246,7 +251,7 @@ namespace IXRARIX.ExamServer.DI
                     //添加请求标头
                     client.DefaultRequestHeaders.Add("X-Auth-AuthToken", data.loginToken ?? _connectionService.loginToken);
 
-                    var response = await client.PostAsJsonAsync(url, new
+                    using var response = await client.PostAsJsonAsync(url, new
                     {
                         client = "client",
                         costTime = data.costTime,

@@ -238,6 +238,11 @@ public class MusicPushService : BackgroundService
                     batchBuffer.Clear();
                 }
             }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                // 服务停止：保留已收集的数据，由下方剩余数据处理推送
+                break;
+            }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "音乐批量处理数据时发生错误");
@@ -623,8 +628,7 @@ public class MusicPushService : BackgroundService
     private void MarkDataAsPushed(MusicAiRecord data)
     {
         // The update to the record and the update to the matching student result share one
-        // transaction, so a failure rolls both back. In this method the exception is swallowed
-        // without logging.
+        // transaction, so a failure rolls both back. The exception is logged, not raised.
         var db = _liteDBFactory.GetLiteDatabase("Master");
         try
         {
@@ -651,8 +655,9 @@ public class MusicPushService : BackgroundService
             
             db.Commit();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _logger.LogError(ex, "音乐推送状态保存失败");
             db.Rollback();
         }
     }

@@ -150,6 +150,11 @@ namespace IXRARIX.ExamServer.DI
                         batchBuffer.Clear();
                     }
                 }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                {
+                    // 服务停止：保留已收集的数据，由下方剩余数据处理推送
+                    break;
+                }
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "批量处理数据时发生错误");
@@ -204,7 +209,7 @@ namespace IXRARIX.ExamServer.DI
                     {
                         _concurrencyLimiter.Release();
                     }
-                }, cancellationToken);
+                });
 
                 tasks.Add(task);
             }
@@ -389,9 +394,10 @@ namespace IXRARIX.ExamServer.DI
 
                 liteDatabase.Commit();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure undoes both upserts, and no error is raised or logged.
+                // Any failure undoes both upserts; it is logged, not raised.
+                _logger.LogError(ex, "推送状态保存失败");
                 liteDatabase.Rollback();
             }
         }
