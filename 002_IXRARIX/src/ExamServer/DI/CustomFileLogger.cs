@@ -10,7 +10,8 @@ namespace IXRARIX.ExamServer.DI
 {
     /// <summary>
     /// Each instance starts its own two background readers, and all instances with the same
-    /// timestamp append to the same file, so lines from several categories interleave there.
+    /// timestamp append to the same file, one append at a time, so lines from several categories
+    /// interleave there.
     /// </summary>
     public class CustomFileLogger : ILogger
     {
@@ -49,8 +50,8 @@ namespace IXRARIX.ExamServer.DI
             var message = formatter(state, exception);
             var logFileName = $"app_{_timestamp}.log";
             var logFile = Path.Combine(_logDirectory, logFileName);
-            // The target path and the line travel as one string split on "|||"; a message
-            // containing "|||" would be cut at that point, since only parts[1] is written.
+            // The target path and the line travel as one string split at the first "|||"; the
+            // path holds none, so a message containing "|||" is written whole.
             _fileLogChannel.Writer.TryWrite($"{logFile}|||{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{logLevel}] {message}{Environment.NewLine}");
             if (_enableConsoleOutput)
             {
@@ -72,10 +73,18 @@ namespace IXRARIX.ExamServer.DI
             {
                 try
                 {
-                    var parts = log.Split("|||", StringSplitOptions.None);
+                    var parts = log.Split("|||", 2, StringSplitOptions.None);
                     string logFile = parts[0];
                     string logMessage = parts[1];
-                    await File.AppendAllTextAsync(logFile, logMessage);
+                    await _fileLock.WaitAsync();
+                    try
+                    {
+                        await File.AppendAllTextAsync(logFile, logMessage);
+                    }
+                    finally
+                    {
+                        _fileLock.Release();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -86,7 +95,14 @@ namespace IXRARIX.ExamServer.DI
             }
         }
 
-        public void Dispose() { }
+        /// <summary>
+        /// Completes both channels: the readers write what is queued and then end.
+        /// </summary>
+        public void Dispose()
+        {
+            _fileLogChannel.Writer.TryComplete();
+            _consoleLogChannel.Writer.TryComplete();
+        }
     }
 
 }

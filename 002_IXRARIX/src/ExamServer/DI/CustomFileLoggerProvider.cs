@@ -33,11 +33,15 @@ namespace IXRARIX.ExamServer.DI
         }
 
         /// <summary>
-        /// This drops cached loggers; later CreateLogger calls build new ones.
+        /// This disposes and drops cached loggers; later CreateLogger calls build new ones.
         /// </summary>
         public void Dispose()
         {
             // 清理资源
+            foreach (var logger in _loggers.Values)
+            {
+                logger.Dispose();
+            }
             _loggers.Clear();
         }
     }

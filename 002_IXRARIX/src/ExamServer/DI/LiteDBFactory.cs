@@ -33,9 +33,12 @@ namespace IXRARIX.ExamServer.DI
 
         public LiteDatabase GetLiteDatabase(string name = "Master")
         {
-            // GetOrAdd may call the factory more than once under a race, so a second LiteDatabase
-            // can be created for the same name and not kept.
-            return LiteDatabases.GetOrAdd(name, x => new LiteDatabase(_optionsMonitor.Get(name).Connectionstring));
+            // GetOrAdd may call the factory more than once under a race, so the first open of a
+            // name is done under a lock and no second LiteDatabase is created and left open.
+            lock (LiteDatabases)
+            {
+                return LiteDatabases.GetOrAdd(name, x => new LiteDatabase(_optionsMonitor.Get(name).Connectionstring));
+            }
         }
 
         public void Dispose()

@@ -72,9 +72,9 @@ namespace IXRARIX.ExamServer.DI
                 {
                     try
                     {
-                        // As in the file logger, a message holding "|||" would be truncated at the
-                        // separator.
-                        var parts = log.Split("|||", StringSplitOptions.None);
+                        // As in the file logger, only the first "|||" separates the path, so data
+                        // holding "|||" is written whole.
+                        var parts = log.Split("|||", 2, StringSplitOptions.None);
                         string logFile = parts[0];
                         string logMessage = parts[1];
                         await File.AppendAllTextAsync(logFile, logMessage, Encoding.UTF8);

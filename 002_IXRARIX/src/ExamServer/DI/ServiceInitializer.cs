@@ -267,8 +267,8 @@ namespace IXRARIX.ExamServer.DI
             //注册服务给中心
             if (_connectionService.centerIsConnected)
             {
-                // Registration failures are swallowed; a non-success status is also not logged, so
-                // the server keeps running unregistered.
+                // A failed registration is logged and the server keeps running unregistered; a
+                // non-success status is not logged.
                 try
                 {
                     var httpClient = _clientFactory.CreateClient();
@@ -284,8 +284,9 @@ namespace IXRARIX.ExamServer.DI
                         _logger.LogInformation($"注册设备结果:{result},{serverDevice.ToJsonString()}");
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    _logger.LogError(ex, "注册设备失败");
                 }
             }
             #endregion
