@@ -14,7 +14,7 @@ namespace ManySpeech.AliParaformerAsr
         public void AddSamples(float[] samples) => Samples.AddRange(samples);
     }
 
-    public class OfflineRecognizer
+    public class OfflineRecognizer : IDisposable
     {
         private const int SampleRate = 16000;
 
@@ -41,6 +41,11 @@ namespace ManySpeech.AliParaformerAsr
         }
 
         public void DisposeOfflineStream(OfflineStream stream) => stream.Samples.Clear();
+
+        /// <summary>The stand-in loads no model, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 }
 

@@ -144,6 +144,7 @@ public class AsrRecognizerPool : IDisposable
             // 清空池中的所有识别器实例
             while (_recognizerPool.TryTake(out var recognizer))
             {
+                recognizer.Dispose();
             }
 
             _disposed = true;

@@ -43,15 +43,21 @@ public class PooledAsrService : IAsrRecognizerService
             var result = await Task.Run(() =>
             {
                 var stream = recognizer.CreateOfflineStream();
-                // All samples go into one stream, so the result is always a single-element list
-                // holding one combined text.
-                foreach (var sample in samples)
+                try
                 {
-                    stream.AddSamples(sample);
+                    // All samples go into one stream, so the result is always a single-element list
+                    // holding one combined text.
+                    foreach (var sample in samples)
+                    {
+                        stream.AddSamples(sample);
+                    }
+                    var recognizerResult = recognizer.GetResult(stream);
+                    return new List<string> { recognizerResult.Text };
                 }
-                var recognizerResult = recognizer.GetResult(stream);
-                recognizer.DisposeOfflineStream(stream);
-                return new List<string> { recognizerResult.Text };
+                finally
+                {
+                    recognizer.DisposeOfflineStream(stream);
+                }
             });
 
             return result;

@@ -92,14 +92,20 @@ namespace IXRARIX.ExamASR.Services
                     lock (_recognizerLock)
                     {
                         var stream = _offlineRecognizer.CreateOfflineStream();
-                        foreach (var sample in samples)
+                        try
                         {
-                            stream.AddSamples(sample);
-                        }
+                            foreach (var sample in samples)
+                            {
+                                stream.AddSamples(sample);
+                            }
 
-                        var rstList = _offlineRecognizer.GetResult(stream);
-                        _offlineRecognizer.DisposeOfflineStream(stream);
-                        return new List<string> { rstList.Text };
+                            var rstList = _offlineRecognizer.GetResult(stream);
+                            return new List<string> { rstList.Text };
+                        }
+                        finally
+                        {
+                            _offlineRecognizer.DisposeOfflineStream(stream);
+                        }
                     }
                 });
                 return result;
@@ -141,18 +147,24 @@ namespace IXRARIX.ExamASR.Services
                         lock (_recognizerLock)
                         {
                             var stream = _offlineRecognizer.CreateOfflineStream();
-                            foreach (var sample in batchSamples)
+                            try
                             {
-                                stream.AddSamples(sample);
+                                foreach (var sample in batchSamples)
+                                {
+                                    stream.AddSamples(sample);
+                                }
+
+                                var rstList = _offlineRecognizer.GetResult(stream);
+
+                                // 为批处理结果添加索引
+                                for (int j = 0; j < 1; j++)
+                                {
+                                    allResults.Add((batchIndex + j, rstList.Text));
+                                }
                             }
-
-                            var rstList = _offlineRecognizer.GetResult(stream);
-                            _offlineRecognizer.DisposeOfflineStream(stream);
-
-                            // 为批处理结果添加索引
-                            for (int j = 0; j < 1; j++)
+                            finally
                             {
-                                allResults.Add((batchIndex + j, rstList.Text));
+                                _offlineRecognizer.DisposeOfflineStream(stream);
                             }
                         }
                     }
@@ -181,6 +193,7 @@ namespace IXRARIX.ExamASR.Services
                 if (disposing)
                 {
                     _semaphore?.Dispose();
+                    _offlineRecognizer?.Dispose();
                 }
                 _disposed = true;
             }
