@@ -297,8 +297,8 @@ namespace IXRARIX.ExamServer.Controllers
                 return System.Text.Json.JsonSerializer.Serialize(resultObj);
             }
             
-            // 纯字符串格式，直接返回（作为JSON字符串）
-            return encryptedResult;
+            // 纯字符串格式，作为JSON字符串返回
+            return System.Text.Json.JsonSerializer.Serialize(encryptedResult);
         }
 
         /// <summary>

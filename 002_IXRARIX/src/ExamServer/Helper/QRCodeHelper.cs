@@ -23,7 +23,7 @@ namespace IXRARIX.ExamServer.Helper
 
             using var qrCodeImage = surface.Snapshot();
 
-            var result = AddLogoToImage(qrCodeImage, logo);
+            using var result = AddLogoToImage(qrCodeImage, logo);
             return EncodeImageToBase64(result);
            
         }
@@ -37,7 +37,8 @@ namespace IXRARIX.ExamServer.Helper
             var logoBytes = Convert.FromBase64String(logoBase64Trimmed);
 
             // 从QR码图像创建SKBitmap
-            using var qrCodeBitmap = SKBitmap.Decode(qrCodeImage.Encode(SKEncodedImageFormat.Png, 100));
+            using var qrCodePng = qrCodeImage.Encode(SKEncodedImageFormat.Png, 100);
+            using var qrCodeBitmap = SKBitmap.Decode(qrCodePng);
             using var logoBitmap = SKBitmap.Decode(logoBytes);
 
     
@@ -47,7 +48,7 @@ namespace IXRARIX.ExamServer.Helper
             int logoWidth = Math.Min(qrCodeBitmap.Width/ 5, logoBitmap.Width);
             int logoHeight = Math.Min(qrCodeBitmap.Height / 5, logoBitmap.Height);
             // 创建一个新的SKBitmap来调整logo的大小
-            var resizedLogo = new SKBitmap(logoWidth, logoHeight);
+            using var resizedLogo = new SKBitmap(logoWidth, logoHeight);
             using (var canvas = new SKCanvas(resizedLogo))
             {
                 var destRect = new SKRect(0, 0, logoWidth, logoHeight);

@@ -66,7 +66,7 @@ namespace IXRARIX.ExamServer.Helpers
             // The buffer is sized from Length, so the stream must be seekable and positioned at
             // its start. It is neither rewound nor disposed here.
             byte[] buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, buffer.Length);
+            stream.ReadExactly(buffer, 0, buffer.Length);
             var strResult = "";
             var arrSoureDate = buffer;
             HashAlgorithm Sha = SHA1.Create();

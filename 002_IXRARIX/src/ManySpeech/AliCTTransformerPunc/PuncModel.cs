@@ -31,10 +31,10 @@ internal class PuncModel
     /// </summary>
     public InferenceSession initModel(string modelFilePath, int threadsNum = 2)
     {
-        // A missing path returns null instead of throwing, so the constructor leaves ModelSession
-        // null. Because of this check, a bare name reaches the embedded-resource branch below only
-        // when a file of that name also exists relative to the working directory.
-        if (string.IsNullOrEmpty(modelFilePath) || !File.Exists(modelFilePath))
+        // A missing file path returns null instead of throwing, so the constructor leaves
+        // ModelSession null. A bare name (no '/' or '\') goes on to the embedded-resource branch
+        // below.
+        if (string.IsNullOrEmpty(modelFilePath) || (!File.Exists(modelFilePath) && (modelFilePath.IndexOf("/") >= 0 || modelFilePath.IndexOf("\\") >= 0)))
             return null;
 
         SessionOptions sessionOptions = new SessionOptions();
@@ -92,7 +92,7 @@ internal class PuncModel
         // The buffer is sized to the whole resource, so the model is held in memory once as a byte
         // array.
         byte[] buffer = new byte[stream.Length];
-        stream.Read(buffer, 0, buffer.Length);
+        stream.ReadExactly(buffer, 0, buffer.Length);
 
         stream.Seek(0, SeekOrigin.Begin);
         stream.Close();

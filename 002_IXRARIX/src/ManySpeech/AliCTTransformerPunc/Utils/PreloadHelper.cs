@@ -116,10 +116,14 @@ public class PreloadHelper
             {
                 using (StreamReader reader = new StreamReader(stream))
                 {
-                    // Splitting on '\n' keeps any '\r' and a trailing empty entry. For example,
-                    // "a\r\nb\n" gives ["a\r","b",""], while ReadAllLines on the same file gives
-                    // ["a","b"].
-                    tokens = reader.ReadToEnd().Split('\n');
+                    // Read line by line as ReadAllLines reads a file: "a\r\nb\n" gives ["a","b"].
+                    var lines = new List<string>();
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        lines.Add(line);
+                    }
+                    tokens = lines.ToArray();
                 }
             }
         }
