@@ -315,7 +315,7 @@ public class MusicPushService : BackgroundService
                 }
                 httpClient.DefaultRequestHeaders.Add("X-Auth-AuthToken", _connectionService.loginToken);
 
-                var response = await httpClient.PostAsJsonAsync(pushUrl, new ResResult<MusicAiRecord>(data), cancellationToken);
+                using var response = await httpClient.PostAsJsonAsync(pushUrl, new ResResult<MusicAiRecord>(data), cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
                     var responseContent = await response.Content.ReadAsStringAsync();
@@ -447,7 +447,7 @@ public class MusicPushService : BackgroundService
                                     request.Headers.Add("appId", Constant._MusicAIServerAppId);
                                     request.Headers.Add("schoolCode", data.thirdSchoolId!);
                                     request.Headers.Add("encrypt", "1");
-                                    var response = await httpClient.SendAsync(request, cancellationToken);
+                                    using var response = await httpClient.SendAsync(request, cancellationToken);
                                     if (response.IsSuccessStatusCode)
                                     {
                                         var responseContent = await response.Content.ReadAsStringAsync();
