@@ -3,7 +3,7 @@
 # server on http://127.0.0.1:5000, from the server's own folder (its content root).
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
-server="$root/002_IXRARIX/src/ExamServer"
+server="$root/src/ExamServer"
 dotnet build "$server" -v q -nologo
 dotnet build "$root/stubs/CloudStandIn" -v q -nologo
 
@@ -16,7 +16,7 @@ trap 'kill $cloud' EXIT
 # The stand-in recognizer's model files go into the workspace that config.json names (on a first
 # start: two levels above the server folder).
 config="${XDG_DATA_HOME:-$HOME/.local/share}/ExamServer/config.json"
-workspace="$root/002_IXRARIX/exam-data"
+workspace="$root/exam-data"
 if [ -f "$config" ]; then
   workspace="$(grep -o '"workspacePath":"[^"]*"' "$config" | cut -d'"' -f4)"
 fi

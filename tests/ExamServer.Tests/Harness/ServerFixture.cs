@@ -15,7 +15,7 @@ namespace ExamServer.Tests.Harness
     /// </summary>
     public class ServerFixture : IAsyncLifetime
     {
-        private static readonly string ServerProject = Path.Combine("002_IXRARIX", "src", "ExamServer");
+        private static readonly string ServerProject = Path.Combine("src", "ExamServer");
 
         public string Dir { get; } = Directory.CreateTempSubdirectory("examserver-test-").FullName;
         public string CloudData => Path.Combine(Dir, "cloud");
