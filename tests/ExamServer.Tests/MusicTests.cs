@@ -86,7 +86,7 @@ namespace ExamServer.Tests
 
         private string CacheDir => Path.Combine(_fx.Workspace, "download", "music", "cache");
 
-        // ---- J16 to J24 ----
+        // ---- the jobs ----
 
         [Fact]
         public async Task UploadFile_StoresTheRecordingItsJsonAndTheRecord()

@@ -6,8 +6,8 @@ using static ExamServer.Tests.PackageFixture;
 namespace ExamServer.Tests
 {
     /// <summary>
-    /// The progress messages of download-package on /signalr/exam (J29; open-evaluation's are in
-    /// PackageTests), and the push services' notices to teachers on /signalr/notify (J30).
+    /// The progress messages of download-package on /signalr/exam (open-evaluation's are in
+    /// PackageTests), and the push services' notices to teachers on /signalr/notify.
     /// </summary>
     [Collection("rounds")]
     public class RoundSignalRTests

@@ -9,7 +9,7 @@ using static ExamServer.Tests.RoundFixture;
 namespace ExamServer.Tests
 {
     /// <summary>
-    /// Rounds, results and uploads (J9-J15) on a downloaded package, with the answers a student's
+    /// Rounds, results and uploads on a downloaded package, with the answers a student's
     /// client would have saved, pushed to the center stand-in.
     /// </summary>
     [Collection("rounds")]
