@@ -69,7 +69,7 @@ namespace IXRARIX.ExamServer.Services
                             var studentPaperCollection = _liteDBFactory.GetLiteDatabase("Master");
                             try
                             {
-                                var m = studentPaperCollection.BeginTrans();
+                                studentPaperCollection.BeginTrans();
                                 //update members to evaluation
                                 studentPaperCollection.GetCollection<EvaluationMember>().DeleteAll();
                                 studentPaperCollection.GetCollection<EvaluationMember>().Upsert(memberList);
