@@ -66,13 +66,13 @@ namespace IXRARIX.ExamServer.Services
                                 }
                             }
 
-                            var studentPaperCollection = _liteDBFactory.GetLiteDatabase("Master");
+                            var masterDatabase = _liteDBFactory.GetLiteDatabase("Master");
                             try
                             {
-                                studentPaperCollection.BeginTrans();
+                                masterDatabase.BeginTrans();
                                 //update members to evaluation
-                                studentPaperCollection.GetCollection<EvaluationMember>().DeleteAll();
-                                studentPaperCollection.GetCollection<EvaluationMember>().Upsert(memberList);
+                                masterDatabase.GetCollection<EvaluationMember>().DeleteAll();
+                                masterDatabase.GetCollection<EvaluationMember>().Upsert(memberList);
                                 //check student exams
 
                                 foreach (var subject in evaluationClient.subjects)
@@ -221,12 +221,12 @@ namespace IXRARIX.ExamServer.Services
                                     _liteDBFactory.GetLiteDatabase("Master").GetCollection<EvaluationStudentResult>().Upsert(studentResultList);
                                 }
 
-                                studentPaperCollection.Commit();
+                                masterDatabase.Commit();
                             }
                             catch (Exception ex)
                             {
                                 // If there is any error at any point, rollback all the changes
-                                studentPaperCollection.Rollback();
+                                masterDatabase.Rollback();
                                 _logger.LogError("Transaction failed: " + ex.Message);
                                 throw; // rethrow the exception
                             }
