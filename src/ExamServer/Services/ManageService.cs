@@ -132,12 +132,12 @@ namespace IXRARIX.ExamServer.Services
 
                                 //save student result
                                 var studentResultCollection = _liteDBFactory.GetLiteDatabase("Master").GetCollection<EvaluationStudentResult>();
-                                var dberrorResultAll = studentResultCollection.Find(x => memberList.Select(a => a.id).ToList().Contains(x.studentId!) && !string.IsNullOrWhiteSpace(x.evaluationId) && x.evaluationId.Equals(evaluationClient.id));
+                                var existResults = studentResultCollection.Find(x => memberList.Select(a => a.id).ToList().Contains(x.studentId!) && !string.IsNullOrWhiteSpace(x.evaluationId) && x.evaluationId.Equals(evaluationClient.id));
                                 foreach (var member in memberList)
                                 {
                                     var resultId = ShaHashHelper.GetSHA1(evaluationClient.id + _connectionService?.serverDevice?.school?.id + member.id);
                                     EvaluationStudentResult? result = null;
-                                    var results = dberrorResultAll?.Where(x => x.id.Equals(resultId) && !string.IsNullOrWhiteSpace(x.studentId) && x.studentId.Equals(member.id));
+                                    var results = existResults?.Where(x => x.id.Equals(resultId) && !string.IsNullOrWhiteSpace(x.studentId) && x.studentId.Equals(member.id));
                                     if (results == null || results.Count() == 0)
                                     {
                                         result = new EvaluationStudentResult()
