@@ -21,7 +21,6 @@ namespace IXRARIX.ExamServer.Helpers
         /// </summary>
         public static string GetSHA1(string Code)
         {
-            var strResult = "";
             // On .NET 6 Encoding.Default is UTF-8, so this matches the UTF-8 input used by the
             // other string overloads.
             var arrSoureDate = Encoding.Default.GetBytes(Code);
@@ -34,8 +33,7 @@ namespace IXRARIX.ExamServer.Helpers
                 // output length would vary and hashes would not compare equal.
                 Sb.Append(arrSoureDate[i].ToString("x2"));
             }
-            strResult = Sb.ToString();
-            return strResult;
+            return Sb.ToString();
         }
         /// <summary>
         /// processing buffer data
@@ -44,17 +42,14 @@ namespace IXRARIX.ExamServer.Helpers
         /// </summary>
         public static string GetSHA1(byte[] buffer)
         {
-            var strResult = "";
-            var arrSoureDate = buffer;
             HashAlgorithm Sha = SHA1.Create();
-            arrSoureDate = Sha.ComputeHash(buffer);
+            var arrSoureDate = Sha.ComputeHash(buffer);
             var Sb = new StringBuilder();
             for (int i = 0; i < arrSoureDate.Length; i++)
             {
                 Sb.Append(arrSoureDate[i].ToString("x2"));
             }
-            strResult = Sb.ToString();
-            return strResult;
+            return Sb.ToString();
         }
         /// <summary>
         /// with SHA1 hash algorithm
@@ -67,17 +62,14 @@ namespace IXRARIX.ExamServer.Helpers
             // its start. It is neither rewound nor disposed here.
             byte[] buffer = new byte[stream.Length];
             stream.ReadExactly(buffer, 0, buffer.Length);
-            var strResult = "";
-            var arrSoureDate = buffer;
             HashAlgorithm Sha = SHA1.Create();
-            arrSoureDate = Sha.ComputeHash(buffer);
+            var arrSoureDate = Sha.ComputeHash(buffer);
             var Sb = new StringBuilder();
             for (int i = 0; i < arrSoureDate.Length; i++)
             {
                 Sb.Append(arrSoureDate[i].ToString("x2"));
             }
-            strResult = Sb.ToString();
-            return strResult;
+            return Sb.ToString();
         }
 
         /// <summary>
@@ -88,7 +80,6 @@ namespace IXRARIX.ExamServer.Helpers
         /// </summary>
         public static string GetSHA1(string Code, string SecretKey)
         {
-            var strResult = "";
             // The key is the UTF-8 bytes of SecretKey. HMAC takes a key of any length and hashes
             // keys longer than the 64-byte block first. A null Code or SecretKey throws from
             // GetBytes.
@@ -102,8 +93,7 @@ namespace IXRARIX.ExamServer.Helpers
             {
                 Sb.Append(arrSoureDate[i].ToString("x2"));
             }
-            strResult = Sb.ToString();
-            return strResult;
+            return Sb.ToString();
         }
 
         /// <summary>
@@ -114,7 +104,6 @@ namespace IXRARIX.ExamServer.Helpers
         /// </summary>
         public static string GetSHA1(byte[] buffer, string SecretKey)
         {
-            var strResult = "";
             // Keyed the same way as the string overload, so both agree when buffer holds the UTF-8
             // bytes of that string.
             HMACSHA1 Sha = new HMACSHA1(Encoding.UTF8.GetBytes(SecretKey));
@@ -125,8 +114,7 @@ namespace IXRARIX.ExamServer.Helpers
             {
                 Sb.Append(arrSoureDate[i].ToString("x2"));
             }
-            strResult = Sb.ToString();
-            return strResult;
+            return Sb.ToString();
         }
 
         /// <summary>
@@ -171,12 +159,11 @@ namespace IXRARIX.ExamServer.Helpers
         /// </summary>
         public static string GetSHA256(byte[] buffer, string SecretKey)
         {
-            var bufferData = buffer;
             byte[] secretKeyData = Encoding.UTF8.GetBytes(SecretKey);
             // HMACSHA256 also accepts any key length; keys longer than its 64-byte block are
             // hashed before use.
             HMACSHA256 SHA256Hasher = new HMACSHA256(secretKeyData);
-            byte[] hashValue = SHA256Hasher.ComputeHash(bufferData);
+            byte[] hashValue = SHA256Hasher.ComputeHash(buffer);
             // 将字节数组转换为十六进制字符串
             StringBuilder builder = new StringBuilder();
             for (int i = 0; i < hashValue.Length; i++)
