@@ -23,15 +23,15 @@ namespace IXRARIX.ExamServer.Helpers
         {
             // On .NET 6 Encoding.Default is UTF-8, so this matches the UTF-8 input used by the
             // other string overloads.
-            var arrSoureDate = Encoding.Default.GetBytes(Code);
+            var bytes = Encoding.Default.GetBytes(Code);
             HashAlgorithm Sha = SHA1.Create();
-            arrSoureDate = Sha.ComputeHash(arrSoureDate);
+            bytes = Sha.ComputeHash(bytes);
             var Sb = new StringBuilder();
-            for (int i = 0; i < arrSoureDate.Length; i++)
+            for (int i = 0; i < bytes.Length; i++)
             {
                 // "x2" pads each byte to two digits, e.g. 0x0A becomes "0a". Without padding the
                 // output length would vary and hashes would not compare equal.
-                Sb.Append(arrSoureDate[i].ToString("x2"));
+                Sb.Append(bytes[i].ToString("x2"));
             }
             return Sb.ToString();
         }
@@ -43,11 +43,11 @@ namespace IXRARIX.ExamServer.Helpers
         public static string GetSHA1(byte[] buffer)
         {
             HashAlgorithm Sha = SHA1.Create();
-            var arrSoureDate = Sha.ComputeHash(buffer);
+            var hashValue = Sha.ComputeHash(buffer);
             var Sb = new StringBuilder();
-            for (int i = 0; i < arrSoureDate.Length; i++)
+            for (int i = 0; i < hashValue.Length; i++)
             {
-                Sb.Append(arrSoureDate[i].ToString("x2"));
+                Sb.Append(hashValue[i].ToString("x2"));
             }
             return Sb.ToString();
         }
@@ -63,11 +63,11 @@ namespace IXRARIX.ExamServer.Helpers
             byte[] buffer = new byte[stream.Length];
             stream.ReadExactly(buffer, 0, buffer.Length);
             HashAlgorithm Sha = SHA1.Create();
-            var arrSoureDate = Sha.ComputeHash(buffer);
+            var hashValue = Sha.ComputeHash(buffer);
             var Sb = new StringBuilder();
-            for (int i = 0; i < arrSoureDate.Length; i++)
+            for (int i = 0; i < hashValue.Length; i++)
             {
-                Sb.Append(arrSoureDate[i].ToString("x2"));
+                Sb.Append(hashValue[i].ToString("x2"));
             }
             return Sb.ToString();
         }
@@ -86,12 +86,12 @@ namespace IXRARIX.ExamServer.Helpers
             HMACSHA1 Sha = new HMACSHA1(Encoding.UTF8.GetBytes(SecretKey));
             byte[] buffer;
             buffer = Encoding.UTF8.GetBytes(Code);
-            byte[] arrSoureDate;
-            arrSoureDate = Sha.ComputeHash(buffer);
+            byte[] hashValue;
+            hashValue = Sha.ComputeHash(buffer);
             StringBuilder Sb = new StringBuilder();
-            for (int i = 0; i < arrSoureDate.Length; i++)
+            for (int i = 0; i < hashValue.Length; i++)
             {
-                Sb.Append(arrSoureDate[i].ToString("x2"));
+                Sb.Append(hashValue[i].ToString("x2"));
             }
             return Sb.ToString();
         }
@@ -107,12 +107,12 @@ namespace IXRARIX.ExamServer.Helpers
             // Keyed the same way as the string overload, so both agree when buffer holds the UTF-8
             // bytes of that string.
             HMACSHA1 Sha = new HMACSHA1(Encoding.UTF8.GetBytes(SecretKey));
-            byte[] arrSoureDate;
-            arrSoureDate = Sha.ComputeHash(buffer);
+            byte[] hashValue;
+            hashValue = Sha.ComputeHash(buffer);
             StringBuilder Sb = new StringBuilder();
-            for (int i = 0; i < arrSoureDate.Length; i++)
+            for (int i = 0; i < hashValue.Length; i++)
             {
-                Sb.Append(arrSoureDate[i].ToString("x2"));
+                Sb.Append(hashValue[i].ToString("x2"));
             }
             return Sb.ToString();
         }
