@@ -44,8 +44,7 @@ namespace IXRARIX.ExamASR.Controllers
 
             try
             {
-                var punctuatedText = await _punctuationService.AddPunctuationAsync(text);
-                return punctuatedText;
+                return await _punctuationService.AddPunctuationAsync(text);
             }
             catch (Exception ex)
             {
@@ -95,7 +94,7 @@ namespace IXRARIX.ExamASR.Controllers
                 }
 
                 var start_time = DateTime.Now;
-                var resultStr = await _asrService.RecognizeAsync(samples, language, useTextNorm);
+                var recognizedTexts = await _asrService.RecognizeAsync(samples, language, useTextNorm);
                 var end_time = DateTime.Now;
                 double elapsed_ms = (end_time - start_time).TotalMilliseconds;
                 double rtf = total_duration.TotalMilliseconds > 0 ? elapsed_ms / total_duration.TotalMilliseconds : 0;
@@ -105,7 +104,7 @@ namespace IXRARIX.ExamASR.Controllers
                 return Ok(new
                 {
                     success = true,
-                    results = resultStr,
+                    results = recognizedTexts,
                     rtf = rtf,
                     elapsed_ms = elapsed_ms,
                     total_duration_ms = total_duration.TotalMilliseconds,
@@ -228,7 +227,7 @@ namespace IXRARIX.ExamASR.Controllers
                         var samples = new List<float[]> { sample };
 
                         var startTime = DateTime.Now;
-                        var resultStr = await _asrService.RecognizeAsync(samples, "auto", true);
+                        var recognizedTexts = await _asrService.RecognizeAsync(samples, "auto", true);
                         var endTime = DateTime.Now;
                         double elapsedMilliseconds = (endTime - startTime).TotalMilliseconds;
                         double rtf = duration.TotalMilliseconds > 0 ? elapsedMilliseconds / duration.TotalMilliseconds : 0;
@@ -240,7 +239,7 @@ namespace IXRARIX.ExamASR.Controllers
                         }
 
                         // 清理识别结果中的标记符号
-                        var rawText = resultStr?.FirstOrDefault() ?? string.Empty;
+                        var rawText = recognizedTexts?.FirstOrDefault() ?? string.Empty;
                         
                         // 移除 SenseVoice 特殊标记 <|...|>
                         var cleanedText = rawText;
