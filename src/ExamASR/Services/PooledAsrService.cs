@@ -40,7 +40,7 @@ public class PooledAsrService : IAsrRecognizerService
             recognizer = await _pool.AcquireAsync();
 
             // 执行识别（在后台线程运行，避免阻塞异步上下文）
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var stream = recognizer.CreateOfflineStream();
                 try
@@ -59,8 +59,6 @@ public class PooledAsrService : IAsrRecognizerService
                     recognizer.DisposeOfflineStream(stream);
                 }
             });
-
-            return result;
         }
         finally
         {

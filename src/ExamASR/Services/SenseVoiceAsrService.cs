@@ -87,7 +87,7 @@ namespace IXRARIX.ExamASR.Services
             await _semaphore.WaitAsync();
             try
             {
-                var result = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     lock (_recognizerLock)
                     {
@@ -99,8 +99,8 @@ namespace IXRARIX.ExamASR.Services
                                 stream.AddSamples(sample);
                             }
 
-                            var rstList = _offlineRecognizer.GetResult(stream);
-                            return new List<string> { rstList.Text };
+                            var recognizerResult = _offlineRecognizer.GetResult(stream);
+                            return new List<string> { recognizerResult.Text };
                         }
                         finally
                         {
@@ -108,7 +108,6 @@ namespace IXRARIX.ExamASR.Services
                         }
                     }
                 });
-                return result;
             }
             finally
             {
@@ -154,12 +153,12 @@ namespace IXRARIX.ExamASR.Services
                                     stream.AddSamples(sample);
                                 }
 
-                                var rstList = _offlineRecognizer.GetResult(stream);
+                                var recognizerResult = _offlineRecognizer.GetResult(stream);
 
                                 // 为批处理结果添加索引
                                 for (int j = 0; j < 1; j++)
                                 {
-                                    allResults.Add((batchIndex + j, rstList.Text));
+                                    allResults.Add((batchIndex + j, recognizerResult.Text));
                                 }
                             }
                             finally
