@@ -93,7 +93,7 @@ public class CTTransformer : IDisposable
         using var results = _puncModel.ModelSession.Run(inputs);
         var logits = results.First(x => x.Name == "logits").AsTensor<float>();
         var output = new PuncOutputEntity { Logits = logits.ToArray() };
-        int classes = (int)logits.Dimensions[2];
+        int classes = logits.Dimensions[2];
         var punctuations = new int[input.TextLengths];
         for (int i = 0; i < punctuations.Length; i++)
         {

@@ -53,7 +53,7 @@ internal class PuncModel
         sessionOptions.EnableMemoryPattern = true;
         sessionOptions.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
 
-        InferenceSession _modelSession = null;
+        InferenceSession modelSession = null;
         try
         {
 
@@ -62,12 +62,12 @@ internal class PuncModel
             {
                 byte[] model_bytes = ReadEmbeddedResourceAsBytes(modelFilePath);
                 {
-                    _modelSession = new InferenceSession(model_bytes, sessionOptions);
+                    modelSession = new InferenceSession(model_bytes, sessionOptions);
                 }
             }
             else
             {
-                _modelSession = new InferenceSession(modelFilePath, sessionOptions);
+                modelSession = new InferenceSession(modelFilePath, sessionOptions);
             }
         }
         catch (OutOfMemoryException)
@@ -75,9 +75,9 @@ internal class PuncModel
             GC.Collect();
             GC.WaitForPendingFinalizers();
             Thread.Sleep(100);
-            _modelSession = new InferenceSession(modelFilePath, sessionOptions);
+            modelSession = new InferenceSession(modelFilePath, sessionOptions);
         }
-        return _modelSession;
+        return modelSession;
     }
 
     /// <summary>
