@@ -128,29 +128,29 @@ namespace IXRARIX.ExamServer.Controllers
                     // code 1.
                     if (statusInfo==null || !localCacheIp.Equals(statusInfo.localCacheIp))
                     {
-                        var (statusInfo2, code2, msg2) = await MusicAIManageService.ThirdLocalCacheConfig(_httpClientFactory, _connectionService, new{localCacheIp}.ToJsonString());
+                        var (writeStatus, writeCode, writeMsg) = await MusicAIManageService.ThirdLocalCacheConfig(_httpClientFactory, _connectionService, new{localCacheIp}.ToJsonString());
                         // This read-back is what confirms the write: the reply to the write itself
                         // is never checked.
-                        var (statusInfo3, code3, msg3) = await MusicAIManageService.ThirdLocalCacheConfig(_httpClientFactory, _connectionService, "{}");
-                        if (statusInfo3==null || !localCacheIp.Equals(statusInfo3.localCacheIp))
+                        var (readBackStatus, readBackCode, readBackMsg) = await MusicAIManageService.ThirdLocalCacheConfig(_httpClientFactory, _connectionService, "{}");
+                        if (readBackStatus==null || !localCacheIp.Equals(readBackStatus.localCacheIp))
                         {
                             code = 1;
                             msg = "本地服用设置失败！";
                             return Ok(new { code, msg});
                         }
-                        status = statusInfo3;
+                        status = readBackStatus;
                     }
 
-                    var (songCaches, exams, codeLsc, msgLsc) = await MusicAIManageService.GetSongCacheConfig(_httpClientFactory, _connectionService, evaluationId);
+                    var (songCaches, exams, songCacheCode, songCacheMsg) = await MusicAIManageService.GetSongCacheConfig(_httpClientFactory, _connectionService, evaluationId);
                     // An empty cloud list is handled as a failure here, so a code of 200 with no
                     // songs still returns early with the service's own code and message.
-                    if (codeLsc == 200 && songCaches.IsNotEmpty())
+                    if (songCacheCode == 200 && songCaches.IsNotEmpty())
                     {
                         cachesCloud = songCaches;
                     }
                     else
                     {
-                        return Ok(new { code=codeLsc, msg=msgLsc});
+                        return Ok(new { code=songCacheCode, msg=songCacheMsg});
                     }
                 }
                 else
@@ -172,10 +172,10 @@ namespace IXRARIX.ExamServer.Controllers
                 // groupId is matched against the song ids of the required and optional songs. If
                 // no cloud entry matches, the unfiltered cloud list is kept instead of an empty
                 // one, so nothing gets marked invalid just because the filter came up empty.
-                var cachesCloud2 = cachesCloud.Where(cache => songIds.Contains(cache.groupId.ToString()));
-                if (cachesCloud2.IsNotEmpty())
+                var cachesCloudMatched = cachesCloud.Where(cache => songIds.Contains(cache.groupId.ToString()));
+                if (cachesCloudMatched.IsNotEmpty())
                 {
-                    cachesCloud = cachesCloud2.ToList();
+                    cachesCloud = cachesCloudMatched.ToList();
                 }
             }
 
