@@ -320,8 +320,8 @@ namespace IXRARIX.ExamServer.DI
                     // carries 1 or 0.
                     if (status == 1 || data.pushedCount >= 3)
                     {
-                        var hashSet = _connectionService.teacherClients;
-                        foreach (var teacherClient in hashSet)
+                        var teacherClients = _connectionService.teacherClients;
+                        foreach (var teacherClient in teacherClients)
                         {
                             await _signalRNotifyServerHub.SendMessage(_memoryCache,
                                 _logger,
