@@ -332,10 +332,10 @@ namespace IXRARIX.ExamServer.DI
                                content = (new NotifyContent
                                {
                                    studentId = data.studentId,
-                                   studentName = data!.studentName,
+                                   studentName = data.studentName,
                                    subjectName = $"{activityType}活动",
                                    subjectId = data.activityId,
-                                   evaluationId = data!.evaluationId,
+                                   evaluationId = data.evaluationId,
                                    pushed = status,
                                    pushedCount = data.pushedCount
                                }).ToJsonString()

@@ -256,7 +256,7 @@ namespace IXRARIX.ExamServer.DI
                     httpClient.DefaultRequestHeaders.Add("X-Auth-AuthToken",
                         data.loginToken ?? _connectionService.loginToken);
 
-                    using var response = await httpClient!.PostAsJsonAsync(recordUrl, new
+                    using var response = await httpClient.PostAsJsonAsync(recordUrl, new
                     {
                         examId = data.examId,
                         answers = data.answers,
