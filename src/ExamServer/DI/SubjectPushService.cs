@@ -102,9 +102,6 @@ namespace IXRARIX.ExamServer.DI
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            // This value is read once and never used afterwards; each push checks the live flag
-            // again.
-            var isConnected = _connectionService.centerIsConnected;
             // Declared outside the loop so that a batch still held when cancellation ends the loop
             // is processed after it.
             var batchBuffer = new List<SubjectPushData>(_batchSize);
