@@ -89,7 +89,7 @@ public class ManageController : BaseController
 
         List<SubjectPushData> subjectPushDataList = new List<SubjectPushData>();
         List<SubjectPushData> newSubjectPushDataList = new List<SubjectPushData>();
-        List<object> subjectPushDataList1 = new List<object>();
+        List<object> completedAIList = new List<object>();
 
         if (evaluationLocal != null)
         {
@@ -143,7 +143,7 @@ public class ManageController : BaseController
                     {
                         if (studentResult.musicAIResult.finished == 1)
                         {
-                            subjectPushDataList1.Add(new
+                            completedAIList.Add(new
                             {
                                 id = studentResult.id,
                                 evaluationId = studentResult.evaluationId,
@@ -189,7 +189,7 @@ public class ManageController : BaseController
             finished = finishedCount,
             unfinished = unfinishedCount,
             dataList = subjectPushDataList,
-            completedAIList = subjectPushDataList1
+            completedAIList = completedAIList
         });
     }
     /// <summary>
@@ -423,11 +423,11 @@ public class ManageController : BaseController
                     // treated the same by IsNotEmpty.
                     if (CollectionHelper.IsNotEmpty(result.activityResults))
                     {
-                        foreach (var use in result.activityResults)
+                        foreach (var activityResult in result.activityResults)
                         {
-                            if (use.finished == 1)
+                            if (activityResult.finished == 1)
                             {
-                                var activityPushData = new ActivityPushData(use,
+                                var activityPushData = new ActivityPushData(activityResult,
                                     result);
                                 activityPushData.order = count;
                                 activityPushData.loginToken = loginToken;
