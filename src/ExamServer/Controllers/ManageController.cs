@@ -762,11 +762,11 @@ public class ManageController : BaseController
                     // The cloud copy must come back with result "200" and a non-null evaluation
                     // before anything local is touched. Otherwise the package folder is left as it
                     // is.
-                    var (evaluationFromCenter, result1, msg1) =
+                    var (evaluationFromCenter, centerCode, centerMsg) =
                         await ManageService.GetEvaluationFromCenter(GetXAuthToken(),
                             _configuration, _httpClientFactory, shortCode, evaluationLocal.id,
                             _connectionService.serverDevice?.id);
-                    if (result1.Equals("200") && evaluationFromCenter != null)
+                    if (centerCode.Equals("200") && evaluationFromCenter != null)
                     {
                         await _signalRExamServerHub.SendMessage(_memoryCache, _logger, deviceId,
                             Constant._Message_grant_type_download_file,
@@ -778,23 +778,23 @@ public class ManageController : BaseController
                                 status = Constant._Message_status_success,
                                 step = 1,
                                 total = total,
-                                content = $"云端数据检测结果：{msg1},状态：{result1}"
+                                content = $"云端数据检测结果：{centerMsg},状态：{centerCode}"
                             }, true);
                         var serverUrl = _configuration.GetValue<string>("ExamServer:CenterUrl");
-                        var httpClientInfo = _httpClientFactory.CreateClient();
+                        var sasHttpClient = _httpClientFactory.CreateClient();
                         // The token header is removed before Add, so the request never carries two
                         // values. Whether the client comes from a shared pool is decided by the
                         // factory.
-                        if (httpClientInfo.DefaultRequestHeaders.Contains(Constant._X_Auth_AuthToken))
+                        if (sasHttpClient.DefaultRequestHeaders.Contains(Constant._X_Auth_AuthToken))
                         {
-                            httpClientInfo.DefaultRequestHeaders.Remove(Constant._X_Auth_AuthToken);
+                            sasHttpClient.DefaultRequestHeaders.Remove(Constant._X_Auth_AuthToken);
                         }
 
                         // The read grant is requested with the teacher's stored cloud token, not
                         // the token on this request.
-                        httpClientInfo.DefaultRequestHeaders.Add(Constant._X_Auth_AuthToken,
+                        sasHttpClient.DefaultRequestHeaders.Add(Constant._X_Auth_AuthToken,
                             teacher.x_auth_token);
-                        HttpResponseMessage info = await httpClientInfo.PostAsJsonAsync(
+                        HttpResponseMessage sasResponse = await sasHttpClient.PostAsJsonAsync(
                             $"{serverUrl}/blob/sas-read",
                             new
                             {
@@ -802,15 +802,15 @@ public class ManageController : BaseController
                             });
                         var sas = string.Empty;
                         var url = string.Empty;
-                        var cnt = string.Empty;
-                        if (info.IsSuccessStatusCode)
+                        var container = string.Empty;
+                        if (sasResponse.IsSuccessStatusCode)
                         {
-                            var responseData = await info.Content.ReadAsStringAsync();
+                            var responseData = await sasResponse.Content.ReadAsStringAsync();
                             var dataForm = responseData.ToObject<JsonNode>();
                             if (dataForm != null)
                             {
                                 sas = $"{dataForm["sas"]}";
-                                cnt = $"{dataForm["name"]}";
+                                container = $"{dataForm["name"]}";
                                 url = $"{dataForm["url"]}";
                                 status = IXRARIX.ExamServer.Helper.Constant._Message_status_success;
                             }
@@ -883,7 +883,7 @@ public class ManageController : BaseController
                         // the SAS query string appended.
                         var httpResponse =
                             await httpClient.GetAsync(
-                                $"{url}/{cnt}/package/{json["evaluationId"]}/data/evaluation.json?{sas}");
+                                $"{url}/{container}/package/{json["evaluationId"]}/data/evaluation.json?{sas}");
 
                         if (httpResponse.IsSuccessStatusCode)
                         {
@@ -931,7 +931,7 @@ public class ManageController : BaseController
 
                         var groupResponse =
                             await httpClient.GetAsync(
-                                $"{url}/{cnt}/package/{json["evaluationId"]}/data/grouplist.json?{sas}");
+                                $"{url}/{container}/package/{json["evaluationId"]}/data/grouplist.json?{sas}");
 
                         if (groupResponse.IsSuccessStatusCode)
                         {
@@ -1037,7 +1037,7 @@ public class ManageController : BaseController
                                         try
                                         {
                                             var blobMessage = await httpClient.GetAsync(
-                                                $"{url}/{cnt}/{blob.path}?{sas}", cancellationToken);
+                                                $"{url}/{container}/{blob.path}?{sas}", cancellationToken);
 
                                             if (blobMessage.IsSuccessStatusCode)
                                             {
@@ -1153,7 +1153,7 @@ public class ManageController : BaseController
                                     try
                                     {
                                         var blobMessage = await httpClient.GetAsync(
-                                            $"{url}/{cnt}/{blob.path}?{sas}", cancellationToken);
+                                            $"{url}/{container}/{blob.path}?{sas}", cancellationToken);
 
                                         if (blobMessage.IsSuccessStatusCode)
                                         {
@@ -1297,9 +1297,9 @@ public class ManageController : BaseController
 
                         // The zip name contains the blob hash, so a package with different content
                         // gets a different file name instead of overwriting.
-                        var ePath = Path.Combine(download_zip, $"{evaluationFromCenter.id}-{evaluationFromCenter.blobHash}.zip");
+                        var zipPath = Path.Combine(download_zip, $"{evaluationFromCenter.id}-{evaluationFromCenter.blobHash}.zip");
                         // The zip password is the cloud copy's openCode.
-                        var zipResult = ZipHelper.CreatePasswordProtectedZip(path, ePath, evaluationFromCenter.openCode,_signalRExamServerHub, _memoryCache, _logger,
+                        var zipResult = ZipHelper.CreatePasswordProtectedZip(path, zipPath, evaluationFromCenter.openCode,_signalRExamServerHub, _memoryCache, _logger,
                             deviceId, evaluationLocal, total);
                         if (zipResult.Item1)
                         {
@@ -1340,8 +1340,8 @@ public class ManageController : BaseController
                     }
                     else
                     {
-                        string msg1view = $"云端数据检测结果：{msg1},状态：{result1}";
-                        errorMsgs.Add(msg1view);
+                        string centerCheckMsg = $"云端数据检测结果：{centerMsg},状态：{centerCode}";
+                        errorMsgs.Add(centerCheckMsg);
                         await _signalRExamServerHub.SendMessage(_memoryCache, _logger,
                             deviceId, Constant._Message_grant_type_download_file,
                             new MessageContent()
@@ -1353,15 +1353,15 @@ public class ManageController : BaseController
                                 finish = 1,
                                 total = total,
                                 status = Constant._Message_status_error,
-                                content = msg1view
+                                content = centerCheckMsg
                             }, true);
                     }
                 }
                 else
                 {
-                    string msg2 = teacher == null ? "未找到教师信息" : "";
-                    string msg3 = evaluationLocal == null ? "未找到评测信息" : "";
-                    errorMsgs.Add($"用户信息或未找到评测信息！{msg2}{msg3}");
+                    string noTeacherMsg = teacher == null ? "未找到教师信息" : "";
+                    string noEvaluationMsg = evaluationLocal == null ? "未找到评测信息" : "";
+                    errorMsgs.Add($"用户信息或未找到评测信息！{noTeacherMsg}{noEvaluationMsg}");
                 }
             }
             else
