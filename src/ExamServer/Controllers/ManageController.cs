@@ -745,7 +745,7 @@ public class ManageController : BaseController
                 {
                     // The status starts at the info value and is only moved to success or error
                     // after the cloud read-grant request below.
-                    int status = IXRARIX.ExamServer.Helper.Constant._Message_status_info;
+                    int status = Constant._Message_status_info;
                     string statusMean = status.Equals(Constant._Message_status_success) ? "成功" : "失败";
                     await _signalRExamServerHub.SendMessage(_memoryCache, _logger, deviceId,
                         Constant._Message_grant_type_download_file,
@@ -754,7 +754,7 @@ public class ManageController : BaseController
                             dataId = evaluationLocal.id,
                             dataName = evaluationLocal.name,
                             messageType = Constant._Message_type_message,
-                            status = 0,
+                            status = Constant._Message_status_info,
                             step = 1,
                             total = total,
                             content = "检测云端数据是否匹配..."
@@ -812,16 +812,16 @@ public class ManageController : BaseController
                                 sas = $"{dataForm["sas"]}";
                                 container = $"{dataForm["name"]}";
                                 url = $"{dataForm["url"]}";
-                                status = IXRARIX.ExamServer.Helper.Constant._Message_status_success;
+                                status = Constant._Message_status_success;
                             }
                             else
                             {
-                                status = IXRARIX.ExamServer.Helper.Constant._Message_status_error;
+                                status = Constant._Message_status_error;
                             }
                         }
                         else
                         {
-                            status = IXRARIX.ExamServer.Helper.Constant._Message_status_error;
+                            status = Constant._Message_status_error;
                         }
 
                         statusMean = status.Equals(Constant._Message_status_success) ? "成功" : "失败";
@@ -1455,7 +1455,7 @@ public class ManageController : BaseController
                         dataId = evaluationLocal.id,
                         dataName = evaluationLocal.name,
                         messageType = Constant._Message_type_message,
-                        status = 0,
+                        status = Constant._Message_status_info,
                         content = "开始检查评测信息文件.."
                     }, false);
                 var download = Path.Combine(_connectionService.workspacePath, "download", "package");
