@@ -1254,11 +1254,9 @@ public class ManageController : BaseController
                             }, false);
                         // CheckFile runs as step 5 over the whole package folder. Its returned
                         // lists replace the local ones.
-                        var (checkSuccessMsgs, checkErrorMsgs) = await ManageService.CheckFile(evaluationFromCenter, successMsgs, errorMsgs,
+                        (successMsgs, errorMsgs) = await ManageService.CheckFile(evaluationFromCenter, successMsgs, errorMsgs,
                             _signalRExamServerHub, _memoryCache, _logger,
                             deviceId, path, Constant._Message_grant_type_download_file, 5);
-                        successMsgs = checkSuccessMsgs;
-                        errorMsgs = checkErrorMsgs;
                         await _signalRExamServerHub.SendMessage(_memoryCache, _logger,
                             deviceId,
                             Constant._Message_grant_type_download_file,
@@ -1470,11 +1468,9 @@ public class ManageController : BaseController
                     bool flagCopy = false;
                     if (Directory.Exists(evaluationPath))
                     {
-                        var (successMsgs0, errorMsgs0) = await ManageService.CheckFile(evaluationLocal,
+                        (successMsgs, errorMsgs) = await ManageService.CheckFile(evaluationLocal,
                             successMsgs, errorMsgs, _signalRExamServerHub, _memoryCache, _logger,
                             deviceId, evaluationPath, Constant._Message_grant_type_check_file);
-                        successMsgs = successMsgs0;
-                        errorMsgs = errorMsgs0;
                         // When the check finds errors, the package folder is deleted, so the next
                         // open reports it as missing until it is downloaded again.
                         if (errorMsgs.Count() > 0)
@@ -1514,19 +1510,15 @@ public class ManageController : BaseController
                         }
 
                         successMsgs.Add("评测试卷文件包解压成功！");
-                        var (successMsgs2, errorMsgs2) = await ManageService.CheckFile(evaluationLocal,
+                        (successMsgs, errorMsgs) = await ManageService.CheckFile(evaluationLocal,
                             successMsgs, errorMsgs, _signalRExamServerHub, _memoryCache, _logger,
                             deviceId, evaluationPath, Constant._Message_grant_type_check_file);
-                        successMsgs = successMsgs2;
-                        errorMsgs = errorMsgs2;
                     }
                     else
                     {
-                        var (successMsgs1, errorMsgs1) = await ManageService.CheckFile(evaluationLocal,
+                        (successMsgs, errorMsgs) = await ManageService.CheckFile(evaluationLocal,
                             successMsgs, errorMsgs, _signalRExamServerHub, _memoryCache, _logger,
                             deviceId, evaluationPath, Constant._Message_grant_type_check_file);
-                        successMsgs = successMsgs1;
-                        errorMsgs = errorMsgs1;
                         successMsgs.Add("评测试卷文件包检测成功！");
                     }
                 }
@@ -1629,9 +1621,8 @@ public class ManageController : BaseController
                         .FindOne(x => x.id.Equals(token.id));
                     if (teacher != null)
                     {
-                        var apiResult = await ManageService.GetEvaluationFromCenter(GetXAuthToken(), _configuration,
+                        (evaluationCenter, result, msg) = await ManageService.GetEvaluationFromCenter(GetXAuthToken(), _configuration,
                             _httpClientFactory, shortCode, evaluationId, _connectionService.serverDevice?.id);
-                        (evaluationCenter, result, msg) = apiResult;
                     }
                     else
                     {
@@ -1659,10 +1650,8 @@ public class ManageController : BaseController
 
         // CheckData may return a different record than it was given, and the rest of the method
         // uses the returned one.
-        var (checkResult0, evaluationLocal1) = ManageService.CheckData(evaluationLocal, evaluationCenter,
+        (var checkResult, evaluationLocal) = ManageService.CheckData(evaluationLocal, evaluationCenter,
             successMsgs, errorMsgs,_liteDBFactory,result, _connectionService);
-        var checkResult = checkResult0;
-        evaluationLocal = evaluationLocal1;
         Dictionary<string, object> evaluationDic = null;
                         if (evaluationLocal != null)
                         {
