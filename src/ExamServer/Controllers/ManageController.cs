@@ -1671,9 +1671,9 @@ public class ManageController : BaseController
                                 errorMsgs.Add("评测文件包压缩包不存在，需要重新下载评测！");
                             }
                     
-                            var properties1 = evaluationLocal.GetType().GetProperties();
+                            var properties = evaluationLocal.GetType().GetProperties();
                             evaluationDic = new Dictionary<string, object>();
-                            foreach (var property in properties1)
+                            foreach (var property in properties)
                             {
                                 // openCode is left out of the response, so this endpoint never
                                 // returns it.
@@ -1789,12 +1789,12 @@ public class ManageController : BaseController
                                 //试卷检查
                                 if (CollectionHelper.IsNotEmpty(evaluationClient.subjects))
                                 {
-                                    var results =
+                                    var unfinishedSubjectResults =
                                         result.subjectResults.Where(x => x.finished != 1);
                                     // A student counts as done on subjects only when no subject
                                     // result has finished other than 1. An empty subject result
                                     // list also counts as done.
-                                    if (results == null || results.Count() == 0)
+                                    if (unfinishedSubjectResults == null || unfinishedSubjectResults.Count() == 0)
                                     {
                                         flagSubjectComplete = true;
                                     }
@@ -1923,14 +1923,14 @@ public class ManageController : BaseController
             List<string> groupIds = new List<string>();
             if (groupObjects != null && groupObjects.AsArray().Count > 0)
             {
-                foreach (var go in groupObjects.AsArray())
+                foreach (var groupObject in groupObjects.AsArray())
                 {
                     // Entries in groupList without an "id" are skipped. If none are left, code 2
                     // is returned.
-                    var gId = $"{go["id"]}";
-                    if (!string.IsNullOrWhiteSpace(gId))
+                    var groupId = $"{groupObject["id"]}";
+                    if (!string.IsNullOrWhiteSpace(groupId))
                     {
-                        groupIds.Add(gId);
+                        groupIds.Add(groupId);
                     }
                 }
             }
@@ -1975,9 +1975,9 @@ public class ManageController : BaseController
                         //试卷检查
                         if (CollectionHelper.IsNotEmpty(evaluationClient.subjects))
                         {
-                            var resultTask =
+                            var unfinishedSubjectResults =
                                 result.subjectResults.Where(x => x.finished != 1);
-                            if (resultTask == null || resultTask.Count() == 0)
+                            if (unfinishedSubjectResults == null || unfinishedSubjectResults.Count() == 0)
                             {
                                 flagSubjectComplete = true;
                             }
@@ -2219,12 +2219,12 @@ public class ManageController : BaseController
                 x.openCode.Equals(openCode));
             if (evaluationClient != null)
             {
-                var evaluationClients = _liteDBFactory.GetLiteDatabase("Master")
+                var roundSettings = _liteDBFactory.GetLiteDatabase("Master")
                     .GetCollection<EvaluationRoundSetting>()
                     .Find(x => x.evaluationId.Equals(evaluationClient.id));
-                if (evaluationClients != null && evaluationClients.Count() > 0)
+                if (roundSettings != null && roundSettings.Count() > 0)
                 {
-                    var evaluationSettings = evaluationClients.ToList();
+                    var evaluationSettings = roundSettings.ToList();
                     foreach (var evaluationSetting in evaluationSettings)
                     {
                         // Every stored round setting of this evaluation is deactivated. This happens
@@ -2299,9 +2299,9 @@ public class ManageController : BaseController
         // gets an empty list.
         if (!string.IsNullOrWhiteSpace(_connectionService.serverDevice?.school?.id ?? ""))
         {
-            var code = _connectionService.serverDevice.school.id ?? "";
+            var schoolId = _connectionService.serverDevice.school.id ?? "";
             var evaluationClients = _liteDBFactory.GetLiteDatabase("Master")
-                .GetCollection<EvaluationClient>().Find(x => x.ownerId.Equals(code))
+                .GetCollection<EvaluationClient>().Find(x => x.ownerId.Equals(schoolId))
                 .OrderByDescending(x => x.stime);
             if (evaluationClients != null)
             {
