@@ -279,7 +279,7 @@ public class ManageController : BaseController
         var loginToken = HttpContext.GetXAuth("AuthToken");
         if (evaluationLocal != null)
         {
-            var evaluationList = _liteDBFactory.GetLiteDatabase("Master")
+            var studentResults = _liteDBFactory.GetLiteDatabase("Master")
                 .GetCollection<EvaluationStudentResult>()
                 .Find(x => !string.IsNullOrWhiteSpace(x.evaluationId) && x.evaluationId.Equals(evaluationId));
             // A groupId is matched against EvaluationMember.classId. The members' ids are then
@@ -290,14 +290,14 @@ public class ManageController : BaseController
                     .GetCollection<EvaluationMember>()
                     .Find(x => x.evaluationId.Equals(evaluationId) && x.classId.Equals(groupId))
                     .Select(x => x.id).ToList();
-                evaluationList = evaluationList.Where(x => groupMembers.Contains(x.studentId));
+                studentResults = studentResults.Where(x => groupMembers.Contains(x.studentId));
             }
 
             // The class filter and the student filter stack. Both given means the student must
             // also be in that class.
             if (!string.IsNullOrWhiteSpace(studentId))
             {
-                evaluationList = evaluationList.Where(x => x.studentId.Equals(studentId));
+                studentResults = studentResults.Where(x => x.studentId.Equals(studentId));
             }
 
             // The stored push records are filtered the same way, so that the deduplication further
@@ -340,10 +340,10 @@ public class ManageController : BaseController
 
             // These are subject results that have no stored push record yet. Each one is added to
             // the database, but it is queued only if the same rule as above allows it.
-            if (CollectionHelper.IsNotEmpty(evaluationList))
+            if (CollectionHelper.IsNotEmpty(studentResults))
             {
                 List<SubjectPushData> addSubjectPushDataList = new List<SubjectPushData>();
-                foreach (var result in evaluationList)
+                foreach (var result in studentResults)
                 {
                     foreach (var resultSubjectResult in result.subjectResults)
                     {
@@ -414,10 +414,10 @@ public class ManageController : BaseController
                 }
             }
 
-            if (CollectionHelper.IsNotEmpty(evaluationList))
+            if (CollectionHelper.IsNotEmpty(studentResults))
             {
                 List<ActivityPushData> addActivityPushDataList = new List<ActivityPushData>();
-                foreach (var result in evaluationList)
+                foreach (var result in studentResults)
                 {
                     // A student with no activity results adds nothing here. Null and empty are
                     // treated the same by IsNotEmpty.
