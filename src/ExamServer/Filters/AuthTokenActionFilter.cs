@@ -21,7 +21,7 @@ namespace IXRARIX.ExamServer.Filters
 
             //获取时区
             int timeZone = 8;
-            bool sen = false;
+            bool passed = false;
 
             //获取统授权属性: the metadata runs from the controller to the action, so the last one is the
             // most specific and an action's roles win over its controller's.
@@ -38,16 +38,16 @@ namespace IXRARIX.ExamServer.Filters
                 else
                 {
                     //授权判断完成
-                    sen = true;
+                    passed = true;
                 }
             }
             else
             {
                 //接口API如果没有设置授权属性,则判断通过
-                sen = true;
+                passed = true;
             }
 
-            if (sen)
+            if (passed)
             {
                 List<string> roles = null;
 
@@ -61,7 +61,7 @@ namespace IXRARIX.ExamServer.Filters
                     string picture = string.Empty;
                     string provider = string.Empty;
                     string scope = string.Empty;
-                    string ver = string.Empty;
+                    string tokenTimeZone = string.Empty;
 
                     // Only authenticated requests read the Time-Zone header. A missing or
                     // non-integer value, and every visitor, keeps the default 8.
@@ -78,20 +78,20 @@ namespace IXRARIX.ExamServer.Filters
 
                     // ReadJwtToken only parses the token; the signature was checked by
                     // ValidateAuthToken above.
-                    JwtSecurityToken tocken = handler.ReadJwtToken(xauth);
+                    JwtSecurityToken token = handler.ReadJwtToken(xauth);
 
-                    id = tocken.Payload.Sub;
+                    id = token.Payload.Sub;
 
-                    name = tocken.Claims.FirstOrDefault(claim => claim.Type.Equals("name"))?.Value;
-                    picture = tocken.Claims.FirstOrDefault(claim => claim.Type.Equals("picture"))?.Value;
-                    scope = tocken.Claims.FirstOrDefault(claim => claim.Type.Equals("scope"))?.Value;
-                    ver = tocken.Claims.FirstOrDefault(claim => claim.Type.Equals("timzone"))?.Value;
+                    name = token.Claims.FirstOrDefault(claim => claim.Type.Equals("name"))?.Value;
+                    picture = token.Claims.FirstOrDefault(claim => claim.Type.Equals("picture"))?.Value;
+                    scope = token.Claims.FirstOrDefault(claim => claim.Type.Equals("scope"))?.Value;
+                    tokenTimeZone = token.Claims.FirstOrDefault(claim => claim.Type.Equals("timzone"))?.Value;
 
                     bool ok = false;
 
                     // Each "roles" claim gives one entry. A token without one gives an empty list,
                     // which fails the intersection below when the attribute names roles.
-                    roles = tocken.Claims
+                    roles = token.Claims
                         .Where(c => c.Type.Equals("roles"))
                         .Select(x => x.Value)
                         .ToList();
