@@ -81,19 +81,19 @@ public class SignalRCloudClientHub : BackgroundService
             {
                 if (Constant._Message_grant_type_ixrarix_qrcode_login.Equals(message?.grant_type))
                 {
-                    var connectionId = string.Empty;
+                    var clientId = string.Empty;
                     var content = message?.content?.ToObject<JsonNode>();
                     if (content != null)
                     {
                         var randomcode = $"{content["randomcode"]}";
                         // The random code maps to the client id the exam hub stored under "device:"
                         // + code when that client connected; for a code no client connected with,
-                        // connectionId becomes null and the message is still sent with it.
-                        connectionId = (_memoryCache.Get<string>("device:" + randomcode))!;//通过随机码拿到连接ID
+                        // clientId becomes null and the message is still sent with it.
+                        clientId = (_memoryCache.Get<string>("device:" + randomcode))!;//通过随机码拿到连接ID
                     }
-                    await _signalRExamServerHub.SendMessage(_memoryCache, _logger, connectionId, Constant._Message_grant_type_ixrarix_qrcode_login, new MessageContent
+                    await _signalRExamServerHub.SendMessage(_memoryCache, _logger, clientId, Constant._Message_grant_type_ixrarix_qrcode_login, new MessageContent
                     {
-                        dataId = connectionId,
+                        dataId = clientId,
                         dataName = "",
                         messageType = Constant._Message_type_message,
                         status = 1,
