@@ -36,11 +36,11 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             // 从连接上下文中获取连接 ID
             var connid = Context.ConnectionId;
 
-            var c  = Context.GetHttpContext();
-            if (c != null)
+            var httpContext  = Context.GetHttpContext();
+            if (httpContext != null)
             {
-                c.Request.Query.TryGetValue("grant_type", out var grant_type);
-                c.Request.Query.TryGetValue("clientid", out var clientid);
+                httpContext.Request.Query.TryGetValue("grant_type", out var grant_type);
+                httpContext.Request.Query.TryGetValue("clientid", out var clientid);
                 await Groups.AddToGroupAsync(connid, grant_type.ToString());
                 if (!clientid.Equals(StringValues.Empty) && !grant_type.Equals(StringValues.Empty))
                 {
@@ -149,15 +149,15 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
         public override async Task OnDisconnectedAsync(Exception exception)
         {
             string connId= Context.ConnectionId;
-            var c = _memoryCache.Get<SignalRClient>(Constant._KeySignalRExamClientConnects + ":" + connId);
-            if (c != null) {
+            var client = _memoryCache.Get<SignalRClient>(Constant._KeySignalRExamClientConnects + ":" + connId);
+            if (client != null) {
                 _memoryCache.Remove(Constant._KeySignalRExamClientConnects + ":" + connId);
                 // A client that has connected again since keeps its entry.
-                if (_memoryCache.Get<SignalRClient>(Constant._KeySignalRExamClientClients + ":" + c.clientid)?.connid == connId)
+                if (_memoryCache.Get<SignalRClient>(Constant._KeySignalRExamClientClients + ":" + client.clientid)?.connid == connId)
                 {
-                    _memoryCache.Remove(Constant._KeySignalRExamClientClients + ":" + c.clientid);
+                    _memoryCache.Remove(Constant._KeySignalRExamClientClients + ":" + client.clientid);
                 }
-                await Groups.RemoveFromGroupAsync(connId, c.grant_type);
+                await Groups.RemoveFromGroupAsync(connId, client.grant_type);
             }     
         }
     }

@@ -39,11 +39,11 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             // 从连接上下文中获取连接 ID
             var connid = Context.ConnectionId;
 
-            var c = Context.GetHttpContext();
-            if (c != null)
+            var httpContext = Context.GetHttpContext();
+            if (httpContext != null)
             {
-                c.Request.Query.TryGetValue("grant_type", out var grant_type);
-                c.Request.Query.TryGetValue("clientid", out var clientid);
+                httpContext.Request.Query.TryGetValue("grant_type", out var grant_type);
+                httpContext.Request.Query.TryGetValue("clientid", out var clientid);
                 await Groups.AddToGroupAsync(connid, grant_type.ToString());
                 if (!clientid.Equals(StringValues.Empty) && !grant_type.Equals(StringValues.Empty))
                 {
@@ -92,17 +92,17 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
         public override async Task OnDisconnectedAsync(Exception exception)
         {
             string connId = Context.ConnectionId;
-            var c = _memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientConnects + ":" + connId);
-            if (c != null)
+            var client = _memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientConnects + ":" + connId);
+            if (client != null)
             {
                 _memoryCache.Remove(Constant._KeySignalRNotifyClientConnects + ":" + connId);
                 // A client that has connected again since keeps its entries.
-                if (_memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientClients + ":" + c.clientid)?.connid == connId)
+                if (_memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientClients + ":" + client.clientid)?.connid == connId)
                 {
-                    _memoryCache.Remove(Constant._KeySignalRNotifyClientClients + ":" + c.clientid);
-                    _connectionService.teacherClients.Remove(c.clientid);
+                    _memoryCache.Remove(Constant._KeySignalRNotifyClientClients + ":" + client.clientid);
+                    _connectionService.teacherClients.Remove(client.clientid);
                 }
-                await Groups.RemoveFromGroupAsync(connId, c.grant_type);
+                await Groups.RemoveFromGroupAsync(connId, client.grant_type);
             }
         }
     }
