@@ -54,7 +54,6 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
                     {
                         // For any grant type not listed below nothing is sent, and the log shows
                         // code 0 with an empty message.
-                        var isSend = true;
                         if (grant_type.Equals(Constant._Message_grant_type_ixrarix_qrcode_login))
                         {
                             await hubContext.Clients.Client(signalRClient.connid)

@@ -26,12 +26,12 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
             try
             {
                 //拿到该用户Id的链接的id
-                var clientResponse = _memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientClients + ":" + clientId);
+                var signalRClient = _memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientClients + ":" + clientId);
                 //判断用户是否在线
-                if (clientResponse != null)
+                if (signalRClient != null)
                 {
                     //拿到通知对象的连接的id
-                    clientResponse = _memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientConnects + ":" + clientResponse.connid);
+                    signalRClient = _memoryCache.Get<SignalRClient>(Constant._KeySignalRNotifyClientConnects + ":" + signalRClient.connid);
                 }
                 int status = 0;
                 String? msg = "";
@@ -40,20 +40,20 @@ namespace IXRARIX.ExamServer.DI.SignalRHost
                     content = content.content,
                     status = content.status,
                     clientid = clientId,
-                    connid = clientResponse?.connid,
+                    connid = signalRClient?.connid,
                     grant_type = grant_type,
                     time = DateTimeOffset.Now.ToUnixTimeMilliseconds(),
                     type = Constant._Message_type_message,
                     contents = content.contents
                 };
 
-                if (clientResponse != null)
+                if (signalRClient != null)
                 {
                     try
                     {
                         if (grant_type.Equals(Constant._Message_grant_type_exam_notify))
                         {
-                            await hubContext.Clients.Client(clientResponse.connid).SendAsync("ReceiveMessage", messageBody);
+                            await hubContext.Clients.Client(signalRClient.connid).SendAsync("ReceiveMessage", messageBody);
                             status = 200;
                             msg = "发送成功";
                         };
