@@ -25,7 +25,7 @@ namespace IXRARIX.ExamServer
                     ValidateLifetime = true,
                     ClockSkew = TimeSpan.Zero // 时间偏差容忍度
                 };
-                ClaimsPrincipal principal = handler.ValidateToken(token, parameters, out _);
+                handler.ValidateToken(token, parameters, out _);
                 return true;
             }
             catch (Exception)
@@ -69,8 +69,7 @@ namespace IXRARIX.ExamServer
             var token = new JwtSecurityToken(header, claims);
             // 创建token Handler
             var handler = new JwtSecurityTokenHandler();
-            string accessToken = handler.WriteToken(token);
-            return accessToken;
+            return handler.WriteToken(token);
         }
     }
 }
