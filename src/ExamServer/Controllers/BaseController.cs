@@ -49,26 +49,26 @@ namespace IXRARIX.ExamServer.Controllers
         /// 获取设备标记
         /// </summary>
         /// <returns></returns>
-        public string GetDivice(string client)
+        public string GetDevice(string client)
         {
-            string divice = string.Empty;
+            string device = string.Empty;
             try
             {
                 if (HttpContext.Request.Headers.TryGetValue("device-" + client, out var deviceHeader))
                 {
-                    divice = deviceHeader.ToString();
+                    device = deviceHeader.ToString();
                 }
             }
             catch
             {
             }
 
-            if (string.IsNullOrWhiteSpace(divice))
+            if (string.IsNullOrWhiteSpace(device))
             {
-                divice = GetCookie("device-" + client);
+                device = GetCookie("device-" + client);
             }
 
-            return divice;
+            return device;
         }
 
         /// <summary>
