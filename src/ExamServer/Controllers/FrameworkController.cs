@@ -173,21 +173,21 @@ namespace IXRARIX.ExamServer.Controllers
                         {
                             var recordRoot = Path.Combine(_connectionService.workspacePath, "upload", "music", "record");
                             var recordDirectory = Path.Combine(recordRoot, evaluationId);
-                            string tmpFilePath = Path.Combine(recordDirectory, fileName);
+                            string recordFilePath = Path.Combine(recordDirectory, fileName);
                             var dataRoot = Path.Combine(_connectionService.workspacePath, "answer", "music", "record");
                             var dataDirectory = Path.Combine(dataRoot, evaluationId);
                             var jsonFilePath = Path.Combine(dataDirectory, musicAiRecord.thirdStudentId + ".json");
-                            if (!IsInsideFolder(recordRoot, recordDirectory) || !IsInsideFolder(recordDirectory, tmpFilePath)
+                            if (!IsInsideFolder(recordRoot, recordDirectory) || !IsInsideFolder(recordDirectory, recordFilePath)
                                 || !IsInsideFolder(dataRoot, dataDirectory) || !IsInsideFolder(dataDirectory, jsonFilePath))
                             {
                                 return BadRequest("文件名无效");
                             }
                             try { Directory.CreateDirectory(recordDirectory); } catch (IOException) { }
-                            using (var stream = new FileStream(tmpFilePath, FileMode.Create))
+                            using (var stream = new FileStream(recordFilePath, FileMode.Create))
                             {
                                 await file.CopyToAsync(stream);
                             }
-                            musicAiRecord.savePath = tmpFilePath;
+                            musicAiRecord.savePath = recordFilePath;
 
                             try { Directory.CreateDirectory(dataDirectory); } catch (IOException) { }
 
