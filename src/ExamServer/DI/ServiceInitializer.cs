@@ -203,20 +203,20 @@ namespace IXRARIX.ExamServer.DI
             _liteDBFactory.GetLiteDatabase("Master").GetCollection<ServerDevice>().Upsert(serverDevice);
             _connectionService.serverDevice = serverDevice;
             //存入hosts
-            (int port, int input, int result, int dashboard, string protocol, string path, string dbPath, string env, Network? network) data = await IndexService.ModifyHosts(null, _cache, _liteDBFactory, _connectionService, school);
+            (int code, int code_cer, int code_hosts, int code_zip, string msg, string hosts_msg, string cer_msg, string zip_msg, Network? primaryNetwork) data = await IndexService.ModifyHosts(null, _cache, _liteDBFactory, _connectionService, school);
             // hybrid is always written as 0 to start.json here, independent of whether the center
             // was reached.
             var rest = new
             {
-                dashboard = data.dashboard,
-                env = data.env,
-                input = data.input,
-                dbPath = data.dbPath,
-                result = data.result,
-                path = data.path,
-                name = data.network?.name,
-                mac = data.network?.mac,
-                ip = data.network?.ip,
+                dashboard = data.code_zip,
+                env = data.zip_msg,
+                input = data.code_cer,
+                dbPath = data.cer_msg,
+                result = data.code_hosts,
+                path = data.hosts_msg,
+                name = data.primaryNetwork?.name,
+                mac = data.primaryNetwork?.mac,
+                ip = data.primaryNetwork?.ip,
                 hybrid = 0
             };
             string startFilePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "wwwroot", "start.json");
