@@ -627,12 +627,12 @@ public static class IndexService
                 serverDevice.bit = "32";
             }
 
-            string name1 = MemoryInfo.GetCpuName();
+            string cpuName = MemoryInfo.GetCpuName();
             uint speed = MemoryInfo.GetCpuSpeed();
 
             serverDevice.cpuInfos.Add(new CPUInfo()
             {
-                name = name1,
+                name = cpuName,
                 hz = $"{speed}"
             });
         }
@@ -849,19 +849,19 @@ public static class IndexService
         }
 
         //用于生成机器码的网卡
-        List<Network> cacheNetworks = serverDevice.networks.ToList();
+        List<Network> machineIdNetworks = serverDevice.networks.ToList();
         //保障网卡中具有物理网卡，优先使用物理网卡
 
         if (serverDevice.networks.IsNotEmpty())
         {
             //排序一下，优先选择物理网卡
-            List<Network> nnn = serverDevice.networks.OrderByDescending(x => x.physical).ToList();
-            serverDevice.networks = nnn;
+            List<Network> sortedNetworks = serverDevice.networks.OrderByDescending(x => x.physical).ToList();
+            serverDevice.networks = sortedNetworks;
             //是否包含实体网卡
-            List<Network> nw = nnn.FindAll(x => x.physical == 1);
-            if (nw.IsNotEmpty())
+            List<Network> physicalNetworks = sortedNetworks.FindAll(x => x.physical == 1);
+            if (physicalNetworks.IsNotEmpty())
             {
-                cacheNetworks = nw;
+                machineIdNetworks = physicalNetworks;
             }
         }
 
@@ -883,14 +883,14 @@ public static class IndexService
         sb.Append(serverDevice.ram);
         // Only the physical NICs feed the id when any exist, so adding or removing a virtual
         // adapter does not change the machine id.
-        sb.Append(string.Join(",", cacheNetworks.Select(x => x.mac + "-" + x.name)));
+        sb.Append(string.Join(",", machineIdNetworks.Select(x => x.mac + "-" + x.name)));
         //生成机器ID
-        string _id = ShaHashHelper.GetSHA256(sb.ToString());
+        string machineId = ShaHashHelper.GetSHA256(sb.ToString());
 
         #endregion
 
-        serverDevice.deviceId = _id;
-        serverDevice.id = _id;
+        serverDevice.deviceId = machineId;
+        serverDevice.id = machineId;
 
         return serverDevice;
     }
