@@ -336,17 +336,17 @@ public static class IndexService
             else
             {
                 //读取网络配置，并校验primary和ip对应标记是否有问题，如果有问题则以ip为准重新标记primary的值
-                ServerDevice s = IndexService.GetServerDevice(string.Empty, string.Empty);
-                if (s is not null && s.networks.IsNotEmpty())
+                ServerDevice currentDevice = IndexService.GetServerDevice(string.Empty, string.Empty);
+                if (currentDevice is not null && currentDevice.networks.IsNotEmpty())
                 {
-                    Network n1 = s.networks.FirstOrDefault(x => x.physical == 1);
-                    if (n1 is not null)
+                    Network physicalNetwork = currentDevice.networks.FirstOrDefault(x => x.physical == 1);
+                    if (physicalNetwork is not null)
                     {
-                        primaryNetwork = n1;
+                        primaryNetwork = physicalNetwork;
 
                         if (serverDevice is not null)
                         {
-                            foreach (Network currentNet in s.networks)
+                            foreach (Network currentNet in currentDevice.networks)
                             {
                                 // Cached NICs are matched by MAC and refreshed with current IP and
                                 // physical flag; NICs no longer present are removed below.
@@ -363,13 +363,13 @@ public static class IndexService
                             }
 
                             //删除不存在的网卡信息
-                            List<string> currentMacs = s.networks.Select(x => x.mac).ToList();
+                            List<string> currentMacs = currentDevice.networks.Select(x => x.mac).ToList();
                             serverDevice.networks.RemoveAll(x => !currentMacs.Contains(x.mac));
                         }
                     }
                     else
                     {
-                        primaryNetwork = s.networks.FirstOrDefault();
+                        primaryNetwork = currentDevice.networks.FirstOrDefault();
                     }
                 }
 
@@ -383,8 +383,8 @@ public static class IndexService
                         {
                             // The first stored network whose id still exists among the current
                             // NICs wins.
-                            List<Network> n = serverDevice.networks.FindAll(x => x.id.Equals(network.id));
-                            if (n.IsNotEmpty() && primaryNetwork == null)
+                            List<Network> matches = serverDevice.networks.FindAll(x => x.id.Equals(network.id));
+                            if (matches.IsNotEmpty() && primaryNetwork == null)
                             {
                                 primaryNetwork = network;
                             }
