@@ -902,12 +902,12 @@ public static class IndexService
     /// </summary>
     public static bool IsPhysicalNetworkInterface(NetworkInterface nic)
     {
-        string[] nonOfflineKeywords = new[] { "virtual", "hyper-v", "virtualbox", "vmware", "veth", "virbr", "tunnel", "docker", "loopback", "vpn", "ppp", "slip", "bridge", "vnic", "vif", "tap", "vlan", "vswitch", "vxlan", "gre", "ipsec", "vrf", "vport", "vnet", "vmac", "vxnet" };
+        string[] virtualKeywords = new[] { "virtual", "hyper-v", "virtualbox", "vmware", "veth", "virbr", "tunnel", "docker", "loopback", "vpn", "ppp", "slip", "bridge", "vnic", "vif", "tap", "vlan", "vswitch", "vxlan", "gre", "ipsec", "vrf", "vport", "vnet", "vmac", "vxnet" };
 
         string nicDescription = nic.Description.ToLower();
         string nicName = nic.Name.ToLower();
 
-        foreach (string keyword in nonOfflineKeywords)
+        foreach (string keyword in virtualKeywords)
         {
             // Matching is by substring on name and description, so short keywords like "tap",
             // "gre" or "ppp" also reject any adapter whose text merely contains them.
@@ -950,16 +950,16 @@ public static class IndexService
                 {
                     // A cookie value is "code-IP"; it is used only when it splits into exactly two
                     // parts, so a code that itself contains "-" is ignored.
-                    string[] de = cookie.Value.Split("-");
+                    string[] parts = cookie.Value.Split("-");
                     // The cookie is honoured only from the IP it was issued to, so a copied cookie
                     // from another machine yields an empty device.
-                    if (de.Length == 2 && IP.Equals(de[1]))
+                    if (parts.Length == 2 && IP.Equals(parts[1]))
                     {
-                        bool find = _memoryCache.TryGetValue<string>("device:" + de[0] + ":" + IP, out device);
+                        bool find = _memoryCache.TryGetValue<string>("device:" + parts[0] + ":" + IP, out device);
                         if (!find)
                         {
-                            _memoryCache.Set<string>("device:" + de[0] + ":" + IP, de[0] + "-" + IP);
-                            device = de[0] + "-" + IP;
+                            _memoryCache.Set<string>("device:" + parts[0] + ":" + IP, parts[0] + "-" + IP);
+                            device = parts[0] + "-" + IP;
                         }
                     }
                 }
@@ -1067,8 +1067,8 @@ public static class IndexService
 
                     if (cookie.Value.Equals(fingerprint))
                     {
-                        _memoryCache.TryGetValue<string>("device:" + fingerprint + ":" + IP, out string device2);
-                        if (device2 != null)
+                        _memoryCache.TryGetValue<string>("device:" + fingerprint + ":" + IP, out string cachedDevice);
+                        if (cachedDevice != null)
                         {
                             status = 2;
                         }
