@@ -34,8 +34,7 @@ namespace IXRARIX.ExamServer.Server
             });
 
             string specialFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var configCenterPath = await IndexService.GetWorkspacePath();
-            var workspacePath = configCenterPath;
+            var workspacePath = await IndexService.GetWorkspacePath();
             if (string.IsNullOrWhiteSpace(workspacePath))
             {
                 throw new Exception("工作空间目录配置失败。");

@@ -574,8 +574,7 @@ public static class IndexService
             else
             {
                 code = response.StatusCode;
-                string rest = await response.Content.ReadAsStringAsync();
-                res = rest;
+                res = await response.Content.ReadAsStringAsync();
             }
         }
         catch (Exception ex)
