@@ -225,7 +225,6 @@ namespace IXRARIX.ExamServer.DI
 
             #region  服务启动完毕，获取地址列表信息
             // 获取地址列表信息，注册地址变化时执行的操作  
-            StringBuilder stringBuilder = new StringBuilder();
             // Runs only after the host has bound its addresses; before ApplicationStarted
             // IServerAddressesFeature can still be empty.
             _lifetime.ApplicationStarted.Register(() =>
@@ -237,7 +236,6 @@ namespace IXRARIX.ExamServer.DI
                 var addresses = _server.Features.Get<IServerAddressesFeature>()?.Addresses;
                 if (CollectionHelper.IsNotEmpty(addresses))
                 {
-                    List<UriInfo> uriList = new List<UriInfo>();
                     // 遍历地址集合，输出每个地址  
                     foreach (var address in addresses!)
                     {
