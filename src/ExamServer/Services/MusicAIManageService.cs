@@ -237,14 +237,14 @@ namespace IXRARIX.ExamServer.Services
                                         // The cache file name is the last segment of the URL path,
                                         // so two URLs ending in the same file name map to the same
                                         // local file.
-                                        string filer = System.IO.Path.GetFileName(uriresoucrces.LocalPath);
+                                        string fileName = System.IO.Path.GetFileName(uriresoucrces.LocalPath);
 
                                         // The id is the SHA1 of evaluation, school, exam and
                                         // resource URL. The same URL in the same exam therefore
                                         // always gets the same id, which is what CompareLocalCloud
                                         // matches local and cloud entries on. Changing this format
                                         // makes every existing local entry look local-only.
-                                        MusicAICache p1 = new MusicAICache()
+                                        MusicAICache cacheEntry = new MusicAICache()
                                         {
                                             id = ShaHashHelper.GetSHA1($"{evaluationId}_{school}_{eId}_{item.resoucrcesPath}"),
                                             examId = eId,
@@ -253,7 +253,7 @@ namespace IXRARIX.ExamServer.Services
                                             lessonName = course.schoolBookLessonName,
                                             bookName = course.schoolBookName,
                                             groupName = course.schoolBookScoreGroupName,
-                                            name = filer,
+                                            name = fileName,
                                             resourceId = item.id,
                                             fileId = item.id,
                                             school = school,
@@ -261,7 +261,7 @@ namespace IXRARIX.ExamServer.Services
                                             groupId = course.schoolBookScoreGroupId,
                                             evaluationId = evaluationId
                                         };
-                                        cache.Add(p1);
+                                        cache.Add(cacheEntry);
 
                                     }
                                     else
@@ -269,8 +269,8 @@ namespace IXRARIX.ExamServer.Services
                                         if (!string.IsNullOrWhiteSpace(item.resoucrcesPath))
                                         {
                                             Uri uriresoucrces = new Uri(item.resoucrcesPath);
-                                            string filer = System.IO.Path.GetFileName(uriresoucrces.LocalPath);
-                                            MusicAICache p1 = new MusicAICache()
+                                            string fileName = System.IO.Path.GetFileName(uriresoucrces.LocalPath);
+                                            MusicAICache cacheEntry = new MusicAICache()
                                             {
                                                 id = ShaHashHelper.GetSHA1($"{evaluationId}_{school}_{eId}_{item.resoucrcesPath}"),
                                                 examId = eId,
@@ -279,7 +279,7 @@ namespace IXRARIX.ExamServer.Services
                                                 lessonName = course.schoolBookLessonName,
                                                 bookName = course.schoolBookName,
                                                 groupName = course.schoolBookScoreGroupName,
-                                                name = filer,
+                                                name = fileName,
                                                 resourceId = item.id,
                                                 fileId = item.id,
                                                 school = school,
@@ -288,14 +288,14 @@ namespace IXRARIX.ExamServer.Services
                                                 evaluationId = evaluationId
                                             };
 
-                                            cache.Add(p1);
+                                            cache.Add(cacheEntry);
                                         }
 
                                         if (!string.IsNullOrWhiteSpace(item.fullResoucrcesPath))
                                         {
                                             Uri uriFullResoucrces = new Uri(item.fullResoucrcesPath);
-                                            string fullFiler = System.IO.Path.GetFileName(uriFullResoucrces.LocalPath);
-                                            MusicAICache p1 = new MusicAICache()
+                                            string fullFileName = System.IO.Path.GetFileName(uriFullResoucrces.LocalPath);
+                                            MusicAICache cacheEntry = new MusicAICache()
                                             {
                                                 id = ShaHashHelper.GetSHA1($"{evaluationId}_{school}_{eId}_{item.fullResoucrcesPath}"),
                                                 examId = eId,
@@ -304,7 +304,7 @@ namespace IXRARIX.ExamServer.Services
                                                 lessonName = course.schoolBookLessonName,
                                                 bookName = course.schoolBookName,
                                                 groupName = course.schoolBookScoreGroupName,
-                                                name = fullFiler,
+                                                name = fullFileName,
                                                 resourceId = item.id,
                                                 fileId = item.id,
                                                 school = school,
@@ -312,7 +312,7 @@ namespace IXRARIX.ExamServer.Services
                                                 groupId = course.schoolBookScoreGroupId,
                                                 evaluationId = evaluationId
                                             };
-                                            cache.Add(p1);
+                                            cache.Add(cacheEntry);
                                         }
 
 
@@ -328,9 +328,9 @@ namespace IXRARIX.ExamServer.Services
                                         if (!string.IsNullOrWhiteSpace(speed.resourcesPath) && !string.IsNullOrWhiteSpace(speed.otherPath) && speed.resourcesPath.Equals(speed.otherPath))
                                         {
                                             Uri uriSpeedResoucrces = new Uri(speed.resourcesPath);
-                                            string speedFiler = System.IO.Path.GetFileName(uriSpeedResoucrces.LocalPath);
+                                            string speedFileName = System.IO.Path.GetFileName(uriSpeedResoucrces.LocalPath);
 
-                                            MusicAICache p1 = new MusicAICache()
+                                            MusicAICache cacheEntry = new MusicAICache()
                                             {
                                                 id = ShaHashHelper.GetSHA1($"{evaluationId}_{school}_{eId}_{speed.resourcesPath}"),
                                                 examId = eId,
@@ -339,7 +339,7 @@ namespace IXRARIX.ExamServer.Services
                                                 lessonName = course.schoolBookLessonName,
                                                 bookName = course.schoolBookName,
                                                 groupName = course.schoolBookScoreGroupName,
-                                                name = speedFiler,
+                                                name = speedFileName,
                                                 resourceId = item.id,
                                                 fileId = speed.id,
                                                 school = school,
@@ -347,16 +347,16 @@ namespace IXRARIX.ExamServer.Services
                                                 groupId = course.schoolBookScoreGroupId,
                                                 evaluationId = evaluationId
                                             };
-                                            cache.Add(p1);
+                                            cache.Add(cacheEntry);
                                         }
                                         else
                                         {
                                             if (!string.IsNullOrWhiteSpace(speed.resourcesPath))
                                             {
                                                 Uri uriSpeedResoucrces = new Uri(speed.resourcesPath);
-                                                string speedFiler = System.IO.Path.GetFileName(uriSpeedResoucrces.LocalPath);
+                                                string speedFileName = System.IO.Path.GetFileName(uriSpeedResoucrces.LocalPath);
 
-                                                MusicAICache p1 = new MusicAICache()
+                                                MusicAICache cacheEntry = new MusicAICache()
                                                 {
                                                     id = ShaHashHelper.GetSHA1($"{evaluationId}_{school}_{eId}_{speed.resourcesPath}"),
                                                     examId = eId,
@@ -365,7 +365,7 @@ namespace IXRARIX.ExamServer.Services
                                                     lessonName = course.schoolBookLessonName,
                                                     bookName = course.schoolBookName,
                                                     groupName = course.schoolBookScoreGroupName,
-                                                    name = speedFiler,
+                                                    name = speedFileName,
                                                     resourceId = item.id,
                                                     fileId = speed.id,
                                                     school = school,
@@ -373,14 +373,14 @@ namespace IXRARIX.ExamServer.Services
                                                     groupId = course.schoolBookScoreGroupId,
                                                     evaluationId = evaluationId
                                                 };
-                                                cache.Add(p1);
+                                                cache.Add(cacheEntry);
                                             }
                                             if (!string.IsNullOrWhiteSpace(speed.otherPath))
                                             {
                                                 Uri uriSpeedOtherPath = new Uri(speed.otherPath);
-                                                string speedOtherPath = System.IO.Path.GetFileName(uriSpeedOtherPath.LocalPath);
+                                                string speedOtherFileName = System.IO.Path.GetFileName(uriSpeedOtherPath.LocalPath);
 
-                                                MusicAICache p1 = new MusicAICache()
+                                                MusicAICache cacheEntry = new MusicAICache()
                                                 {
                                                     id = ShaHashHelper.GetSHA1($"{evaluationId}_{school}_{eId}_{speed.otherPath}"),
                                                     examId = eId,
@@ -389,7 +389,7 @@ namespace IXRARIX.ExamServer.Services
                                                     lessonName = course.schoolBookLessonName,
                                                     bookName = course.schoolBookName,
                                                     groupName = course.schoolBookScoreGroupName,
-                                                    name = speedOtherPath,
+                                                    name = speedOtherFileName,
                                                     resourceId = item.id,
                                                     fileId = speed.id,
                                                     school = school,
@@ -397,7 +397,7 @@ namespace IXRARIX.ExamServer.Services
                                                     groupId = course.schoolBookScoreGroupId,
                                                     evaluationId = evaluationId
                                                 };
-                                                cache.Add(p1);
+                                                cache.Add(cacheEntry);
                                             }
 
                                         }
