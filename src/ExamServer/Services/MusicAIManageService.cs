@@ -117,9 +117,9 @@ namespace IXRARIX.ExamServer.Services
 
             // （1）本地有、云也有, 但本地没有实际文件(需要下载的)
             // （2）本地有、云也有 (直接添加，不需要其余操作) 
-            var keep_ids = localSet.IntersectBy(cloudSet.Select(x => x.id), x => x.id).ToList();
+            var sharedItems = localSet.IntersectBy(cloudSet.Select(x => x.id), x => x.id).ToList();
             var keep = new List<MusicAICache>();
-            foreach (var item in keep_ids)
+            foreach (var item in sharedItems)
             {
                 // 检查本地文件是否存在
                 var filePath = Path.Combine(cachePath, item.name);
@@ -145,20 +145,20 @@ namespace IXRARIX.ExamServer.Services
                     keep.Add(item);
                 }
             }
-            // From here on keep_ids holds only the shared entries whose files exist. That is the
+            // From here on sharedItems holds only the shared entries whose files exist. That is the
             // Common result, and it is also what the count check below uses.
-            keep_ids = keep;
+            sharedItems = keep;
 
             // （3）检查总数是否匹配
             int totalCountBeforeClassification = localSet.Union(cloudSet).DistinctBy(x => x.id).Count();
-            int totalAfterClassification = localOnly.Count + cloudOnly.Count + keep_ids.Count;
+            int totalAfterClassification = localOnly.Count + cloudOnly.Count + sharedItems.Count;
 
             if (totalCountBeforeClassification != totalAfterClassification)
             {
                 throw new InvalidOperationException("数据分类不完整，可能存在逻辑错误");
             }
 
-            return (localOnly, cloudOnly, keep_ids);
+            return (localOnly, cloudOnly, sharedItems);
         }
 
         /// <summary>
