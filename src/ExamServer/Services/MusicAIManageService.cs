@@ -549,7 +549,7 @@ namespace IXRARIX.ExamServer.Services
                 string objectKey = $"exam/record/{fileName}";
 
                 // 上传文件
-                var putResult = ossClient.PutObject(
+                ossClient.PutObject(
                     aliyunOssSts.bucket,
                     objectKey,
                     filePath);
