@@ -67,7 +67,7 @@ public class MusicAIDownloadManager
         // 总步骤，强制把1个生成degray资源的过程计算在内
         long total = 1 + tasksCount;
 
-        var httClient = _httpClientFactory.CreateClient();
+        var httpClient = _httpClientFactory.CreateClient();
 
         try
         {
@@ -86,7 +86,7 @@ public class MusicAIDownloadManager
 
                     // Calls the HttpClient overload, so task.url is fetched directly and the OSS
                     // credentials are not used here.
-                    await DownloadFromOssAsync(task, httClient, savePath);
+                    await DownloadFromOssAsync(task, httpClient, savePath);
                     if (task.status == 2)
                     {
                         await _signalRExamServerHub.SendMessage(_memoryCache, _logger, deviceId, _Message_grant_type_download_music, new MessageContent
