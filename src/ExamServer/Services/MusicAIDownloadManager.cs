@@ -272,11 +272,11 @@ public class DownloadTaskManager
 
     public static MusicAIDownloadManager GetOrCreateTask(
         string userId, LiteDBFactory liteDBFactory, MusicAIAliyunOssSts ossConfig,            
-        IHubContext<SignalRExamServerHub> _signalRExamServerHub,IMemoryCache _memoryCache, ILogger _logger, IHttpClientFactory _httpClientFactory)
+        IHubContext<SignalRExamServerHub> signalRExamServerHub,IMemoryCache memoryCache, ILogger logger, IHttpClientFactory httpClientFactory)
     {
         // There is one manager per userId for the life of the process. On later calls the other
         // arguments are ignored and the first manager's dependencies are kept.
-        return _userTasks.GetOrAdd(userId, id => new MusicAIDownloadManager(id, liteDBFactory, ossConfig, _signalRExamServerHub, _memoryCache, _logger, _httpClientFactory));
+        return _userTasks.GetOrAdd(userId, id => new MusicAIDownloadManager(id, liteDBFactory, ossConfig, signalRExamServerHub, memoryCache, logger, httpClientFactory));
     }
 
     public static bool TryGetTask(string userId, out MusicAIDownloadManager manager)
