@@ -115,7 +115,6 @@ public class MusicPushService : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // 启动预热：提前获取OSS Token并预热连接，避免第一个音乐推送因Token获取和网络预热而延迟
-        var centerIsConnected = _connectionService.centerIsConnected;
         try
         {
             _logger.LogInformation("MusicPushService: 正在进行启动预热...");
